@@ -1,0 +1,4 @@
+namespace ColetorNFSe.Core.Servidor;
+
+/// <summary>Situação do plano da conta devolvida pelo servidor.</summary>
+public sealed record PlanoDoServidor(string Nome, int? LimiteDeClientes, int ClientesEmUso);

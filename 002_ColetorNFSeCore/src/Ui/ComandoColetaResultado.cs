@@ -1,0 +1,9 @@
+namespace ColetorNFSe.Core.Ui;
+
+/// <summary>
+/// SegundosParaTentarDeNovo stays null unless a retry delay is passed.
+/// </summary>
+public sealed record ComandoColetaResultado(
+    bool Sucesso,
+    string MotivoGenerico,
+    int? SegundosParaTentarDeNovo = null);
