@@ -74,6 +74,10 @@ namespace ColetorNFSe.Core.Coleta
         public static string PastaDaCompetencia(string raiz, string cnpjSeguro, string competencia)
             => Path.Combine(PastaDoCliente(raiz, cnpjSeguro), competencia);
 
+        /// <summary>Só os dígitos ASCII do texto; vazio para null.</summary>
+        public static string SoDigitos(string? texto)
+            => texto is null ? string.Empty : string.Concat(texto.Where(char.IsAsciiDigit));
+
         public static bool EhCompetenciaValida(string? competencia)
         {
             // Only the shape "dddd-dd" with ASCII digits is accepted. Anything else, including

@@ -1,6 +1,5 @@
 namespace ColetorNFSe.Core.Coleta;
 
-using ColetorNFSe.Core.Agente;
 using ColetorNFSe.Core.Persistencia;
 using System.Runtime.CompilerServices;
 

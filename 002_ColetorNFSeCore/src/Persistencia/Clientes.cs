@@ -27,25 +27,6 @@ public sealed record Cliente(
     bool             Ativo,
     long?            ServidorId = null);
 
-/// <summary>Estados possiveis no workflow de coleta de cada cliente.</summary>
-public enum EstadoColeta
-{
-    /// <summary>Nunca executado ou limpo apos erro — sera coletado no proximo ciclo.</summary>
-    Pendente,
-
-    /// <summary>Coleta em andamento (lease ativo; evita coleta concorrente).</summary>
-    Rodando,
-
-    /// <summary>Base completa — ultima coleta terminou sem pendencia.</summary>
-    Concluido,
-
-    /// <summary>
-    /// Ultima coleta encontrou falha sistemica (certificado, TLS, token).
-    /// Intervencao manual pode ser necessaria antes da proxima tentativa automatica.
-    /// </summary>
-    Erro,
-}
-
 /// <summary>Estado atual da coleta de um cliente, persistido entre execucoes.</summary>
 /// <param name="ClienteId">Referencia ao cliente.</param>
 /// <param name="UltNsu">

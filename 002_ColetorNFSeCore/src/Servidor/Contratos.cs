@@ -1,5 +1,3 @@
-using ColetorNFSe.Core.Nfse;
-
 namespace ColetorNFSe.Core.Servidor;
 
 // DTOs do contrato do servidor, para o cliente falar em records .NET em vez de
