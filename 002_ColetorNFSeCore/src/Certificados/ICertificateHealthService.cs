@@ -16,5 +16,6 @@ namespace ColetorNFSe.Core.Certificados
         Expirando = 1,
         Vencido = 2,
         NaoEncontrado = 3,
+        Revogado = 4,
     }
 }

@@ -10,7 +10,7 @@ using ColetorNFSe.Core.Ui;
 public interface IEventoUiRepository
 {
     /// <summary>Grava um evento e devolve o id (monotônico); o log local traz o mesmo par tipo/cliente, sem o texto.</summary>
-    public Task<long> RegistrarAsync(string tipo, string? clienteCnpj, string mensagem, string severidade, CancellationToken ct = default);
+    public Task<long> RegistrarAsync(string tipo, string? clienteCnpj, string mensagem, string severidade = "Info", CancellationToken ct = default);
 
     /// <summary>Eventos com id maior que <paramref name="desdeId"/>, em ordem, no máximo <paramref name="limite"/>.</summary>
     public Task<IReadOnlyList<EventoUi>> ListarRecentesAsync(long desdeId, int limite, CancellationToken ct = default);

@@ -5,5 +5,5 @@ namespace ColetorNFSe.Core.Ui;
 /// </summary>
 public sealed record ComandoColetaResultado(
     bool Sucesso,
-    string MotivoGenerico,
+    string? MotivoGenerico = null,
     int? SegundosParaTentarDeNovo = null);

@@ -24,7 +24,7 @@ public sealed record AtualizacaoUi(string Versao, bool Obrigatoria);
 /// <summary>
 /// Resultado de <c>ExportarNotas</c>, sem expor IPastaArquivos nem a tupla do programa.
 /// </summary>
-public sealed record ExportarNotasResultado(bool Ok, string Caminho, int Exportadas, int NaoEncontradas, string MotivoGenerico);
+public sealed record ExportarNotasResultado(bool Ok, string Caminho, int Exportadas, int NaoEncontradas, string? MotivoGenerico = null);
 
 /// <summary>
 /// Resultado de <c>DefinirPastaSaida</c>.

@@ -69,11 +69,11 @@ public static class AdnRespostaParser
     private static TipoDocumentoDFe MapearTipoDocumento(string? s) => s?.Trim().ToUpperInvariant() switch
     {
         "DPS" => TipoDocumentoDFe.Dps,
-        "PEDIDO_REGISTRO_EVENTO" => TipoDocumentoDFe.PedidoDeRegistroDeEvento,
+        "PEDIDO_REGISTRO_EVENTO" => TipoDocumentoDFe.PedidoRegistroEvento,
         "NFSE" => TipoDocumentoDFe.Nfse,
         "EVENTO" => TipoDocumentoDFe.Evento,
         "CNC" => TipoDocumentoDFe.Cnc,
-        _ => TipoDocumentoDFe.Desconhecido
+        _ => TipoDocumentoDFe.Nenhum
     };
 
     /// <summary>

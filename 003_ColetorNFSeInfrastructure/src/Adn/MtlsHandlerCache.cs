@@ -1,7 +1,9 @@
 using ColetorNFSe.Core.Abstractions;
+using ColetorNFSe.Core.Adn;
 using ColetorNFSe.Core.Certificados;
 using ColetorNFSe.Core.Configuration;
 using Microsoft.Extensions.Options;
+using static ColetorNFSe.Infrastructure.Certificados.WindowsCertificateStore;
 
 namespace ColetorNFSe.Infrastructure.Adn;
 

@@ -110,8 +110,8 @@ public sealed class ServicoDeAtualizacao : IUpdateService, IDisposable
         if (!await _travaDeInstalacao.WaitAsync(0, ct).ConfigureAwait(false))
         {
             return new ResultadoDaAtualizacao(
-                Aplicada: false,
-                MensagemParaOOperador: "A atualização já está sendo instalada.");
+                Ok: false,
+                MotivoGenerico: "A atualização já está sendo instalada.");
         }
 
         // Stays null until a destination exists, so the finally only deletes a file that this call
@@ -142,7 +142,7 @@ public sealed class ServicoDeAtualizacao : IUpdateService, IDisposable
             // Entregue ao instalador: o arquivo é dele de agora em diante (ele corre depois que o
             // aplicativo atual encerrar) e NÃO deve ser apagado aqui.
             pacote = null;
-            return new ResultadoDaAtualizacao(Aplicada: true, MensagemParaOOperador: null);
+            return new ResultadoDaAtualizacao(Ok: true, MotivoGenerico: null);
         }
         catch (AtualizacaoRecusadaException ex)
         {
@@ -150,8 +150,8 @@ public sealed class ServicoDeAtualizacao : IUpdateService, IDisposable
             // de eventos.
             await RegistrarRecusaAsync(manifesto, ex, ct).ConfigureAwait(false);
             return new ResultadoDaAtualizacao(
-                Aplicada: false,
-                MensagemParaOOperador:
+                Ok: false,
+                MotivoGenerico:
                     "A atualização foi recusada na verificação de segurança e não foi instalada. " +
                     "O aplicativo continua funcionando na versão atual.");
         }
@@ -159,8 +159,8 @@ public sealed class ServicoDeAtualizacao : IUpdateService, IDisposable
         {
             _logger.Aviso("Não foi possível concluir a atualização agora.", ex);
             return new ResultadoDaAtualizacao(
-                Aplicada: false,
-                MensagemParaOOperador: "Não foi possível concluir a atualização agora. Tente de novo mais tarde.");
+                Ok: false,
+                MotivoGenerico: "Não foi possível concluir a atualização agora. Tente de novo mais tarde.");
         }
         finally
         {
@@ -182,12 +182,12 @@ public sealed class ServicoDeAtualizacao : IUpdateService, IDisposable
     /// verifica o Authenticode <b>sem exigir</b> — só registra o resultado (passou/falhou),
     /// para mostrar se exigir quebraria a frota antes de a constante de
     /// <see cref="ModoAuthenticode"/> ser invertida. <b>Jamais</b> recusa a atualização; falha
-    /// inesperada (exceção) também é só registrada. No modo <see cref="ModoAuthenticode.Ignora"/>
+    /// inesperada (exceção) também é só registrada. No modo <see cref="ModoAuthenticode.Desligado"/>
     /// nem chega a verificar.
     /// </summary>
     private void VerificarSemExigir(string pacote)
     {
-        if (_modoAuthenticode == ModoAuthenticode.Ignora)
+        if (_modoAuthenticode == ModoAuthenticode.Desligado)
         {
             _logger.Aviso(
                 "A-43: o Authenticode do pacote NÃO foi verificado (modo de transição). A " +
@@ -346,9 +346,9 @@ public sealed class ServicoDeAtualizacao : IUpdateService, IDisposable
             // Any failure while recording is only logged, so a broken event store never turns a
             // refusal into a crash.
             await _eventos.RegistrarAsync(
-                    codigoDoErro: "AtualizacaoRecusada",
-                    chaveDeAcesso: null,
-                    descricao: $"A atualização {manifesto.Versao} foi recusada na verificação de segurança e não foi instalada.",
+                    tipo: "AtualizacaoRecusada",
+                    clienteCnpj: null,
+                    mensagem: $"A atualização {manifesto.Versao} foi recusada na verificação de segurança e não foi instalada.",
                     severidade: "Erro",
                     ct)
                 .ConfigureAwait(false);

@@ -72,7 +72,7 @@ public sealed class CertificadoDescobertaService : ICertificadoDescobertaService
                     NotBefore: info.NotBefore,
                     NotAfter: info.NotAfter,
                     Status: _saude.Evaluate(info, agora).ToString(),
-                    DiasCorridos: (int)Math.Floor((info.NotAfter - agora).TotalDays),
+                    DiasParaExpirar: (int)Math.Floor((info.NotAfter - agora).TotalDays),
                     JaCadastrado: cadastrado is not null));
 
                 // Certificates without a holder company number are still listed, but no event is

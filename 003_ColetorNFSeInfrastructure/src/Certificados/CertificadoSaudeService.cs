@@ -65,7 +65,7 @@ public sealed class CertificadoSaudeService : ICertificadoSaudeService
                 noStore.TryGetValue(cadastrado.Thumbprint, out var ao_vivo);
                 // A null entry from a missing thumbprint is evaluated as MissingFromStore.
                 var status = _saude.Evaluate(ao_vivo, agora);
-                if (status == CertStatus.Expiring)
+                if (status == CertStatus.Expirando)
                     expirando++;
 
                 // The status and timestamp are persisted on every pass, even when unchanged.
@@ -95,9 +95,9 @@ public sealed class CertificadoSaudeService : ICertificadoSaudeService
     {
         var (msg, nivel) = status switch
         {
-            CertStatus.Expiring => ("O certificado deste cliente está perto de vencer. Renove para a coleta não parar.", "Aviso"),
-            CertStatus.Expired => ("O certificado deste cliente venceu. A coleta está parada até a renovação.", "Erro"),
-            CertStatus.MissingFromStore => ("O certificado deste cliente não está mais instalado neste computador. A coleta está parada.", "Erro"),
+            CertStatus.Expirando => ("O certificado deste cliente está perto de vencer. Renove para a coleta não parar.", "Aviso"),
+            CertStatus.Vencido => ("O certificado deste cliente venceu. A coleta está parada até a renovação.", "Erro"),
+            CertStatus.NaoEncontrado => ("O certificado deste cliente não está mais instalado neste computador. A coleta está parada.", "Erro"),
             _ => (string.Empty, string.Empty),
         };
 

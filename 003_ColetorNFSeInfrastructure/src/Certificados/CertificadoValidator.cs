@@ -10,13 +10,13 @@ public sealed class CertificadoValidator
 
     public CertificadoValidator(IClock clock) => _clock = clock;
 
-    public (CertImportFalha Falha, CertInfo? Info) Validar(X509Certificate2 cert, string? cnpjEsperado)
+    public (CertImportFalha Falha, CertInfo? Info) Validar(X509Certificate2 cert, string? cnpjEsperado = null)
     {
         if (!cert.HasPrivateKey)
             return (CertImportFalha.SemChavePrivada, null);
 
         if (!IcpBrasil.PareceIcpBrasil(cert))
-            return (CertImportFalha.NaoIcpBrasil, null);
+            return (CertImportFalha.NaoEhIcpBrasil, null);
 
         if (!IcpBrasil.TemClientAuthentication(cert))
             return (CertImportFalha.SemClientAuthentication, null);
@@ -28,10 +28,10 @@ public sealed class CertificadoValidator
         // matching CertificateHealthService. A certificate not yet valid is reported as Vencido
         // too.
         if (agora < info.NotBefore || agora >= info.NotAfter)
-            return (CertImportFalha.Vencido, null);
+            return (CertImportFalha.ForaDaValidade, null);
 
         if (info.TitularCnpj is null)
-            return (CertImportFalha.SemCnpjTitular, null);
+            return (CertImportFalha.CnpjNaoIdentificado, null);
 
         if (cnpjEsperado is not null)
         {

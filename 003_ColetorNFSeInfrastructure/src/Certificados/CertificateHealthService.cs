@@ -14,14 +14,14 @@ public sealed class CertificateHealthService : ICertificateHealthService
     public CertStatus Evaluate(CertInfo? cert, DateTimeOffset agoraUtc)
     {
         if (cert is null)
-            return CertStatus.MissingFromStore;
+            return CertStatus.NaoEncontrado;
 
         if (agoraUtc < cert.NotBefore || agoraUtc >= cert.NotAfter)
-            return CertStatus.Expired;
+            return CertStatus.Vencido;
 
         // With 30 days and NotAfter on day 100, day 70 and later are Expiring and earlier days are
         // Valid.
         var limite = cert.NotAfter.AddDays(-_diasAlerta);
-        return agoraUtc >= limite ? CertStatus.Expiring : CertStatus.Valid;
+        return agoraUtc >= limite ? CertStatus.Expirando : CertStatus.Valido;
     }
 }

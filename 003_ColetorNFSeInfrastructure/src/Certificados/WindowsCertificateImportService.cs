@@ -47,7 +47,7 @@ public sealed class WindowsCertificateImportService : ICertificateImportService
         {
             // Senha errada ou .pfx corrompido.
             _logger.Aviso("Falha ao ler o certificado: senha inválida ou arquivo corrompido.");
-            return CertImportResult.Recusado(CertImportFalha.SenhaInvalidaOuCorrompido);
+            return CertImportResult.Recusado(CertImportFalha.SenhaInvalidaOuArquivoCorrompido);
         }
 
         try

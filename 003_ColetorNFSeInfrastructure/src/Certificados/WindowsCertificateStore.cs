@@ -102,4 +102,14 @@ public sealed partial class WindowsCertificateStore : ICertificateStoreReader
             store.RemoveRange(encontrados);
         }
     }
+
+    /// <summary>
+    /// Thumbprint como o store o grava: só os dígitos hexadecimais, em maiúsculas (espaços e
+    /// caracteres invisíveis de copiar/colar saem). Vazio quando não sobram os 40 de um SHA-1.
+    /// </summary>
+    internal static string Normalizar(string? thumbprint)
+    {
+        var hex = string.Concat((thumbprint ?? string.Empty).Where(char.IsAsciiHexDigit)).ToUpperInvariant();
+        return hex.Length == 40 ? hex : string.Empty;
+    }
 }

@@ -140,7 +140,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
                 _logger.Aviso(
                     $"Cliente {clienteId}: servidor de controle inacessível e sem lease vigente; " +
                     $"coleta adiada (tentativa {novaTentativa}).", ex);
-                await RegistrarAsync(clienteId, EstadoColeta.Pendente, proxima,
+                await RegistrarAsync(clienteId, EstadoColeta.Drenando, proxima,
                     estado.LeaseExpiraEm, novaTentativa, "Servidor indisponível",
                     MotivoDeFalhaColeta.ServidorIndisponivel, ct).ConfigureAwait(false);
                 return;
@@ -231,7 +231,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
                     _logger.Aviso(
                         $"Cliente {cliente.Id}: servidor inacessível ao renovar o lease; drenagem " +
                         $"interrompida (tentativa {tentativaLease}).", ex);
-                    await RegistrarAsync(cliente.Id, EstadoColeta.Pendente, proximaLease,
+                    await RegistrarAsync(cliente.Id, EstadoColeta.Drenando, proximaLease,
                         leaseExpiraEm, tentativaLease, "Servidor indisponível",
                         MotivoDeFalhaColeta.ServidorIndisponivel, ct).ConfigureAwait(false);
                     return;
@@ -278,7 +278,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
                 _logger.Aviso(
                     $"Cliente {cliente.Id}: falha transitória do ADN (tentativa " +
                     $"{tentativas.Valor}); backoff agendado.");
-                await RegistrarAsync(cliente.Id, EstadoColeta.Pendente, proxima,
+                await RegistrarAsync(cliente.Id, EstadoColeta.Drenando, proxima,
                     leaseExpiraEm, tentativas.Valor, "Falha transitória",
                     MotivoDeFalhaColeta.AdnTransiente, ct).ConfigureAwait(false);
                 return;
@@ -290,7 +290,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
                 _logger.Aviso(
                     $"Cliente {cliente.Id}: resposta inválida do ADN (tentativa " +
                     $"{tentativas.Valor}); backoff agendado.");
-                await RegistrarAsync(cliente.Id, EstadoColeta.Pendente, proxima,
+                await RegistrarAsync(cliente.Id, EstadoColeta.Drenando, proxima,
                     leaseExpiraEm, tentativas.Valor, "Resposta inválida",
                     MotivoDeFalhaColeta.AdnRespostaInvalida, ct).ConfigureAwait(false);
                 return;
@@ -298,7 +298,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
 
             switch (resposta.Status)
             {
-                case StatusProcessamentoDFe.Documentos:
+                case StatusProcessamentoDFe.DocumentosLocalizados:
                 {
                     // The service reporting documents without a higher NSU would make the loop
                     // request the same page forever. Treating it as transient breaks that loop and
@@ -310,7 +310,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
                         tentativas.Incrementar();
                         var proxima = _clock.UtcNow.Add(BackoffTransiente(tentativas.Valor));
                         _logger.Aviso($"Cliente {cliente.Id}: lote sem avanço de NSU (vazio/anômalo); backoff.");
-                        await RegistrarAsync(cliente.Id, EstadoColeta.Pendente, proxima,
+                        await RegistrarAsync(cliente.Id, EstadoColeta.Drenando, proxima,
                             leaseExpiraEm, tentativas.Valor, "Lote anômalo",
                             MotivoDeFalhaColeta.LoteAnomalo, ct).ConfigureAwait(false);
                         return;
@@ -330,7 +330,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
                         _logger.Aviso(
                             $"Cliente {cliente.Id}: pasta de saída indisponível (tentativa " +
                             $"{tentativas.Valor}); backoff agendado.");
-                        await RegistrarAsync(cliente.Id, EstadoColeta.Pendente, proxima,
+                        await RegistrarAsync(cliente.Id, EstadoColeta.Drenando, proxima,
                             leaseExpiraEm, tentativas.Valor, "Saída indisponível",
                             MotivoDeFalhaColeta.SaidaIndisponivel, ct).ConfigureAwait(false);
                         return;
@@ -341,7 +341,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
                     // call. If preparation fails, the stored NSU is unchanged and the same page is
                     // requested again on retry.
                     await _coletaRepo.AvancarNsuComNotasAsync(cliente.Id, resposta.MaiorNsu,
-                        EstadoColeta.Pendente, lote.Notas, lote.Eventos, ct).ConfigureAwait(false);
+                        EstadoColeta.Drenando, lote.Notas, lote.Eventos, ct).ConfigureAwait(false);
                     await _telemetria.RegistrarNotasColetadasAsync(lote.Notas.Count, ct)
                         .ConfigureAwait(false);
                     ultNsu = resposta.MaiorNsu;
@@ -356,7 +356,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
                 }
                 // Catching up resets attempts to zero and clears the failure reason, so no failure
                 // is recorded in telemetry.
-                case StatusProcessamentoDFe.NenhumDocumento:
+                case StatusProcessamentoDFe.NenhumDocumentoLocalizado:
                     _logger.Info($"Cliente {cliente.Id} EM_DIA no NSU {ultNsu}.");
                     // The NSU written is the last one that advanced in this cycle; the stored
                     // value was already updated page by page.
@@ -388,14 +388,14 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
         {
             // Only the two NFS-e document types are handled; others are logged and skipped, but
             // their NSU is still passed when the page commits.
-            if (doc.TipoDocumento is not (TipoDocumentoDFe.NfseEmitida or TipoDocumentoDFe.NfseRecebida))
+            if (doc.TipoDocumento is not (TipoDocumentoDFe.Nfse or TipoDocumentoDFe.Evento))
             {
                 _logger.Debug(
                     $"Documento tipo {doc.TipoDocumento} no NSU {doc.Nsu} ignorado nesta fase.");
                 continue;
             }
             var xmlBytes = _decoder.Decodificar(doc.ArquivoXml);
-            if (doc.TipoDocumento == TipoDocumentoDFe.NfseEmitida)
+            if (doc.TipoDocumento == TipoDocumentoDFe.Nfse)
             {
                 notas.Add(await _writer.PrepararAsync(cnpj, doc.Nsu, xmlBytes, ct).ConfigureAwait(false));
             }
@@ -428,7 +428,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
             _logger.Info($"Cliente {clienteId} BLOQUEADO por rejeição do ADN (códigos: {codigos}).");
             await RegistrarAsync(clienteId, EstadoColeta.Bloqueado, JanelaBloqueio(),
                 leaseExpiraEm, tentativas, ultimoStatus: "Rejeicao",
-                motivo: MotivoDeFalhaColeta.RejeicaoPermanente, ct).ConfigureAwait(false);
+                motivo: MotivoDeFalhaColeta.Rejeicao, ct).ConfigureAwait(false);
         }
     }
 
@@ -462,8 +462,8 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
         // dropped. Among the rest, the latest NotAfter wins, and null means no usable certificate.
         var escolhido = certificados
             .Select(c => noStore.GetValueOrDefault(c.Thumbprint))
-            .Where(info => info is not null && _health.Evaluate(info, agora) is CertStatus.Ok
-                                                                           or CertStatus.VenceEmBreve)
+            .Where(info => info is not null && _health.Evaluate(info, agora) is CertStatus.Valido
+                                                                           or CertStatus.Expirando)
             .OrderByDescending(info => info!.NotAfter)
             .Select(info => info!.Thumbprint)
             .FirstOrDefault();
@@ -478,7 +478,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
     {
         // Every recorded outcome also stamps the time of the last query with the current clock.
         await _coletaRepo.AtualizarAgendamentoAsync(clienteId, estado, proximaConsultaEm, leaseExpiraEm,
-            tentativasErro, ultimoStatus, dataUltimaConsulta: _clock.UtcNow, ct).ConfigureAwait(false);
+            tentativasErro, ultimoStatus, ultimaColetaEm: _clock.UtcNow, ct).ConfigureAwait(false);
         if (motivo is { } m)
         {
             await _telemetria.RegistrarFalhaAsync(m, ct).ConfigureAwait(false);
@@ -489,7 +489,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
     /// Backoff transiente da falha inesperada: agenda a próxima consulta a partir de
     /// <see cref="IClock.UtcNow"/>; após <c>MaxTentativasErro</c> tentativas, vai a
     /// <see cref="EstadoColeta.Bloqueado"/> como erro de programa
-    /// (<see cref="MotivoDeFalhaColeta.ErroInterno"/>).
+    /// (<see cref="MotivoDeFalhaColeta.FalhaInesperada"/>).
     /// </summary>
     private Task AgendarBackoffInesperadoAsync(
         int clienteId, int tentativa, DateTimeOffset? leaseExpiraEm, CancellationToken ct)
@@ -500,12 +500,12 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
         {
             return RegistrarAsync(clienteId, EstadoColeta.Bloqueado, JanelaBloqueio(), leaseExpiraEm,
                 tentativa, "Falha inesperada (teto de tentativas)",
-                MotivoDeFalhaColeta.ErroInterno, ct);
+                MotivoDeFalhaColeta.FalhaInesperada, ct);
         }
 
         var proxima = _clock.UtcNow.Add(BackoffTransiente(tentativa));
-        return RegistrarAsync(clienteId, EstadoColeta.Pendente, proxima, leaseExpiraEm,
-            tentativa, "Falha inesperada", MotivoDeFalhaColeta.ErroInterno, ct);
+        return RegistrarAsync(clienteId, EstadoColeta.Drenando, proxima, leaseExpiraEm,
+            tentativa, "Falha inesperada", MotivoDeFalhaColeta.FalhaInesperada, ct);
     }
 
     private DateTimeOffset JanelaEmDia() =>

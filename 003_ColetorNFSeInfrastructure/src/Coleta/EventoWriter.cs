@@ -6,6 +6,8 @@ using ColetorNFSe.Core.Adn;
 using ColetorNFSe.Core.Coleta;
 using ColetorNFSe.Core.Persistencia;
 
+using static ColetorNFSe.Core.Coleta.LayoutPastaSaida;
+
 namespace ColetorNFSe.Infrastructure.Coleta;
 
 /// <summary>
@@ -58,7 +60,7 @@ public sealed partial class EventoWriter : IEventoWriter
         }
 
         // A missing event type still yields a file name, using Outros, rather than failing.
-        var tipoEvento = item.TipoEvento ?? TipoEventoDFe.Outros;
+        var tipoEvento = item.TipoEvento ?? TipoEventoDFe.Desconhecido;
         // The sequence number keeps two different events of the same type on the same invoice from
         // overwriting each other's file.
         var numSeq = NumeroDeSequencia(xmlBytes, item.Nsu);
@@ -79,22 +81,22 @@ public sealed partial class EventoWriter : IEventoWriter
 
         _logger.Info($"Evento gravado: NSU {item.Nsu}, tipo {tipoEvento}, {xmlBytes.Length} bytes.");
         return new EventoParaPersistir(
-            ChaveAcesso: chave,
+            ChaveNfseReferenciada: chave,
             TipoEvento: tipoEvento.ToString(),
-            NumeroSequencia: numSeq,
+            NumSeq: numSeq,
             Nsu: item.Nsu,
-            Caminho: caminho,
+            CaminhoArquivo: caminho,
             HashSha256: hash,
-            ColetadoEmUtc: _clock.UtcNow,
+            BaixadaEm: _clock.UtcNow,
             SituacaoResultante: SituacaoDe(tipoEvento));
     }
 
     /// <summary>Estado que o evento deixa a nota-alvo (<c>null</c> se não muda).</summary>
     private static SituacaoNota? SituacaoDe(TipoEventoDFe tipo) => tipo switch
     {
-        TipoEventoDFe.EventoCancelamento or TipoEventoDFe.EventoSubstituicao
+        TipoEventoDFe.Cancelamento or TipoEventoDFe.CancelamentoPorOficio
             => SituacaoNota.Cancelada,
-        TipoEventoDFe.EventoCancelamentoPorSubstituicao => SituacaoNota.CanceladaPorSubstituicao,
+        TipoEventoDFe.CancelamentoPorSubstituicao => SituacaoNota.Substituida,
         _ => null,
     };
 

@@ -7,6 +7,8 @@ using ColetorNFSe.Core.Adn;
 using ColetorNFSe.Core.Coleta;
 using ColetorNFSe.Core.Persistencia;
 
+using static ColetorNFSe.Core.Coleta.LayoutPastaSaida;
+
 namespace ColetorNFSe.Infrastructure.Coleta;
 
 /// <summary>
@@ -77,14 +79,14 @@ public sealed partial class NotaWriter : INotaWriter
         return new NotaParaPersistir(
             ChaveAcesso: chave,
             Nsu: nsu,
-            TipoDocumento: TipoDocumentoDFe.NFSE,
-            Situacao: SituacaoNota.Emitida,
-            DataEmissaoUtc: emissaoUtc,
+            TipoDocumento: TipoDocumentoDFe.Nfse,
+            Situacao: SituacaoNota.Ativa,
+            DataEmissao: emissaoUtc,
             Competencia: competencia,
-            Caminho: caminho,
+            CaminhoArquivo: caminho,
             HashSha256: hash,
             TamanhoBytes: xmlBytes.LongLength,
-            ColetadoEmUtc: _clock.UtcNow,
+            BaixadaEm: _clock.UtcNow,
             CnpjEmitente: cnpjEmitente,
             CnpjTomador: cnpjTomador);
     }

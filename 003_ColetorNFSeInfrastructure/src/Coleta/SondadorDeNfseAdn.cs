@@ -42,7 +42,7 @@ public sealed class SondadorDeNfseAdn : ISondadorDeNfse
 
     /// <summary>
     /// Adquire o lease do CNPJ, consulta o ADN com um timeout derivado de <c>ct</c> e
-    /// libera o lease ao fim. Toda falha vira <see cref="ResultadoDaSondagem.Inconclusivo"/>;
+    /// libera o lease ao fim. Toda falha vira <see cref="ResultadoDaSondagem.NaoFoiPossivelVerificar"/>;
     /// só o cancelamento pedido por <c>ct</c> se propaga.
     /// </summary>
     [System.Diagnostics.CodeAnalysis.SuppressMessage(
@@ -72,15 +72,15 @@ public sealed class SondadorDeNfseAdn : ISondadorDeNfse
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.Aviso($"Sondagem sem lease para o CNPJ {cnpj}: o servidor não respondeu.", ex);
-                return ResultadoDaSondagem.Inconclusivo;
+                return ResultadoDaSondagem.NaoFoiPossivelVerificar;
             }
 
             // Any lease result other than acquired, including a refusal, leaves the probe
             // inconclusive without querying.
-            if (status.Resultado != ResultadoLease.Adquirido)
+            if (status.Resultado != ResultadoLease.Concedido)
             {
                 _logger.Info($"Sondagem adiada: o lease do CNPJ {cnpj} é de outro dispositivo.");
-                return ResultadoDaSondagem.Inconclusivo;
+                return ResultadoDaSondagem.NaoFoiPossivelVerificar;
             }
 
             dono = true;
@@ -99,9 +99,9 @@ public sealed class SondadorDeNfseAdn : ISondadorDeNfse
 
                 var resultado = resposta.Status switch
                 {
-                    StatusProcessamentoDFe.Sucesso => ResultadoDaSondagem.Sucesso,
-                    StatusProcessamentoDFe.NenhumDocumentoEncontrado => ResultadoDaSondagem.NenhumDocumentoEncontrado,
-                    _ => ResultadoDaSondagem.Inconclusivo,
+                    StatusProcessamentoDFe.DocumentosLocalizados => ResultadoDaSondagem.TemNotas,
+                    StatusProcessamentoDFe.NenhumDocumentoLocalizado => ResultadoDaSondagem.SemNotas,
+                    _ => ResultadoDaSondagem.NaoFoiPossivelVerificar,
                 };
                 _logger.Info($"Sondagem do CNPJ {cnpj}: {resultado}.");
                 return resultado;
@@ -109,12 +109,12 @@ public sealed class SondadorDeNfseAdn : ISondadorDeNfse
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
                 _logger.Aviso($"Sondagem do CNPJ {cnpj} passou de {_opcoes.SondagemTimeoutSegundos}s.");
-                return ResultadoDaSondagem.Inconclusivo;
+                return ResultadoDaSondagem.NaoFoiPossivelVerificar;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.Aviso($"Sondagem do CNPJ {cnpj} não pôde ser concluída.", ex);
-                return ResultadoDaSondagem.Inconclusivo;
+                return ResultadoDaSondagem.NaoFoiPossivelVerificar;
             }
         }
         finally

@@ -115,7 +115,7 @@ public static class InfrastructureServiceCollectionExtensions
         services.TryAddSingleton<IVerificadorDeAssinaturaDoManifesto>(sp =>
             new VerificadorEcdsaDoManifesto(
                 "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEDaKt4d0L2YhzfuUMzWsDnixAiCqr\r\n3uaoGiMcKaX6fgMG/HHogKIjdNwk9DnbC8AwVtGYp0FiTLHKDG2osxOLpg==\r\n-----END PUBLIC KEY-----",
-                TaskfilePubkey.PemPublicoJanelaDeTransicao,
+                ChavePublicaDeAtualizacao.PemSucessora,
                 sp.GetRequiredService<ILocalLogger>()));
         services.TryAddSingleton<IVerificadorAuthenticode, VerificadorAuthenticodeWindows>();
         services.TryAddSingleton<IBaixadorDePacote>(sp => new BaixadorHttpDePacote(
@@ -131,7 +131,7 @@ public static class InfrastructureServiceCollectionExtensions
         // takes the Authenticode mode explicitly, here always required.
         services.TryAddSingleton<IUpdateService>(sp =>
             ActivatorUtilities.CreateInstance<ServicoDeAtualizacao>(
-                sp, ModoAuthenticode.Exigido));
+                sp, ModoAuthenticode.Exige));
 
         return services;
     }

@@ -54,6 +54,27 @@ public sealed partial class SensitiveDataScrubber : ISensitiveDataScrubber
     }
   }
 
+  /// <inheritdoc />
+  public bool ChaveDeTelemetriaPermitida(string chave)
+  {
+    try
+    {
+      // Identidade sai primeiro (CNPJ/CPF em corrida de dígitos, thumbprint em hexadecimal); o
+      // resto só passa se for uma das chaves que o próprio coletor envia.
+      if (string.IsNullOrEmpty(chave) || !FormatoDoServidor().IsMatch(chave)
+          || CorridaDeDigitos().IsMatch(chave) || (chave.Length == 40 && chave.All(EhHexadecimal)))
+      {
+        return false;
+      }
+
+      return Enum.GetValues<MotivoDeFalhaColeta>().Any(m => m.ParaChaveDeTelemetria() == chave);
+    }
+    catch (RegexMatchTimeoutException)
+    {
+      return false;
+    }
+  }
+
   /// <summary>Dígito hexadecimal em maiúscula (<c>0-9</c>, <c>A-F</c>).</summary>
   private static bool EhHexadecimal(char c)
     => c is >= 'A' and <= 'F' or >= '0' and <= '9';

@@ -94,9 +94,9 @@ public sealed class ServicoDeTelemetria : ITelemetryService
             var estado = new TelemetriaDoHeartbeat(
                 Data: pendente.Data.ToString("yyyy-MM-dd"),
                 NotasColetadas: pendente.NotasColetadas,
-                ErrosPorChave: FiltrarErros(pendente.ErrosPorChave),
+                ErrosPorStatus: FiltrarErros(pendente.ErrosPorChave),
                 CertsExpirando: pendente.CertsExpirando,
-                LatenciaAdnMsP50: HistogramaDeLatencia.P50Aproximado(pendente.LatenciaPorBucket));
+                LatenciaP50Ms: HistogramaDeLatencia.P50Aproximado(pendente.LatenciaPorBucket));
 
             // Date and version travel with the payload so confirmation can match the exact row
             // state that was sent; a day changed after reading keeps a different version.

@@ -47,7 +47,7 @@ public sealed class HttpLeaseClient : ILeaseClient
         // The owner device id is passed on only when denied; on a grant it is always null, even if
         // the server sent one.
         return new RespostaLease(
-            negado ? ResultadoLease.Ocupado : ResultadoLease.Adquirido,
+            negado ? ResultadoLease.Negado : ResultadoLease.Concedido,
             resposta.ExpiraEm,
             negado ? resposta.DeviceIdDono : null);
     }

@@ -81,7 +81,7 @@ public sealed class SessaoDoServidor : ILicenseService, IDisposable
     // Evaluated on every call from the device clock, so a session can go from EmGraca to Bloqueada
     // with no server contact at all.
     LicencaModo modo = AvaliarModo(_clock.UtcNow);
-    return modo is LicencaModo.EmDia or LicencaModo.EmGraca;
+    return modo is LicencaModo.Ativo or LicencaModo.Graca;
   }
 
   /// <summary>
@@ -95,27 +95,27 @@ public sealed class SessaoDoServidor : ILicenseService, IDisposable
     Licenca? licenca = _licenca;
     if (licenca is null || !licenca.TemSessao)
     {
-      return LicencaModo.Bloqueada;
+      return LicencaModo.Bloqueado;
     }
 
     // Revogação vale até o servidor dizer o contrário (num login ou num heartbeat).
     if (licenca.DeviceRevogado)
     {
-      return LicencaModo.Bloqueada;
+      return LicencaModo.Bloqueado;
     }
 
     // A conta cancelada ou inadimplente bloqueia aqui também, com o estado que o último heartbeat
     // gravou no disco.
     if (licenca.Assinatura is "CANCELADA" or "INADIMPLENTE")
     {
-      return LicencaModo.Bloqueada;
+      return LicencaModo.Bloqueado;
     }
 
     // A session with no heartbeat stamp is blocked, not in grace, so the window below never starts
     // from an absent value.
     if (licenca.UltimoHeartbeatOk is not { } carimbo)
     {
-      return LicencaModo.Bloqueada;
+      return LicencaModo.Bloqueado;
     }
 
     // A stamp ahead of the clock gives a negative span, which falls into EmDia until the clock
@@ -127,17 +127,17 @@ public sealed class SessaoDoServidor : ILicenseService, IDisposable
     {
       // With a 60-second interval, up to 120 seconds since the last heartbeat still counts as up
       // to date, so one missed beat does not drop to grace.
-      return LicencaModo.EmDia;
+      return LicencaModo.Ativo;
     }
 
     // Past the short window, JanelaDeGracaDias counts from the same stamp; with 7 days, a stamp 3
     // days old gives EmGraca and one 8 days old gives Bloqueada.
     if (desde <= TimeSpan.FromDays(_opcoes.JanelaDeGracaDias))
     {
-      return LicencaModo.EmGraca;
+      return LicencaModo.Graca;
     }
 
-    return LicencaModo.Bloqueada;
+    return LicencaModo.Bloqueado;
   }
 
   public async Task<ResultadoDeLogin> LoginAsync(string email, string senha, CancellationToken ct = default)

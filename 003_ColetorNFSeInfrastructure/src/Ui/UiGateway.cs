@@ -218,17 +218,17 @@ public sealed class UiGateway : IUiGateway
         var sondagem = await _sondador.SondarAsync(thumbprint, cnpj, ct).ConfigureAwait(false);
         switch (sondagem)
         {
-            case ResultadoDaSondagem.ExisteNoAdn:
+            case ResultadoDaSondagem.TemNotas:
                 break;
             // Only a definite "no invoices" answer is logged as a refusal about the CNPJ itself.
-            case ResultadoDaSondagem.NaoExisteNoAdn:
+            case ResultadoDaSondagem.SemNotas:
                 _logger.Info($"Cadastro recusado: o CNPJ {cnpj} não tem NFS-e no Ambiente Nacional.");
-                return Recusar(MotivoDaRecusa.SemNotasNoAmbienteNacional,
+                return Recusar(MotivoDaRecusa.SemNotasNoAdn,
                     "Este CNPJ não tem nenhuma nota fiscal de serviço no Ambiente Nacional.");
             // When the answer is unsure, registration is refused rather than accepted. The user
             // can try again later.
-            case ResultadoDaSondagem.Inseguro:
-                return Recusar(MotivoDaRecusa.AmbienteNacionalInacessivel,
+            case ResultadoDaSondagem.NaoFoiPossivelVerificar:
+                return Recusar(MotivoDaRecusa.NaoFoiPossivelVerificar,
                     "Não foi possível falar com o Ambiente Nacional para verificar este CNPJ.");
         }
 
@@ -264,7 +264,7 @@ public sealed class UiGateway : IUiGateway
         {
             // The trace id is logged so support can match it with the server log.
             _logger.Aviso($"Cadastro recusado: o plano encheu. traceId={e.TraceId}");
-            return Recusar(MotivoDaRecusa.PlanoCheio,
+            return Recusar(MotivoDaRecusa.LimiteDoPlano,
                 "Seu plano já está com todas as vagas de cliente ocupadas.", e.LimiteDePlano);
         }
         catch (ServidorRecusouException e) when (e.Codigo == "VALIDACAO")
@@ -398,7 +398,7 @@ public sealed class UiGateway : IUiGateway
     {
         CertStatus.Revogado => 0,
         CertStatus.Vencido => 1,
-        CertStatus.ProximoDoVencimento => 2,
+        CertStatus.Expirando => 2,
         _ => 3
     };
 
@@ -446,7 +446,7 @@ public sealed class UiGateway : IUiGateway
             return new ImportarCertificadoResultado(
                 false,
                 MensagemDeRecusa(resultado.Falha),
-                Item: null,
+                Cliente: null,
                 Motivo: motivoErro.ToString(),
                 PlanoCheio: null);
         }
@@ -463,7 +463,7 @@ public sealed class UiGateway : IUiGateway
         if (snapshotValidacao.Recusa is { } recusa)
         {
             return new ImportarCertificadoResultado(
-                false, recusa.Mensagem, Item: null,
+                false, recusa.Mensagem, Cliente: null,
                 Motivo: recusa.Motivo.ToString(), PlanoCheio: recusa.PlanoCheio);
         }
 
@@ -879,7 +879,7 @@ public sealed class UiGateway : IUiGateway
     /// </summary>
     private static MotivoDaRecusa MotivoDeCertificado(CertImportFalha falha) =>
         falha == CertImportFalha.CnpjNaoIdentificado
-            ? MotivoDaRecusa.CertificadoSemCnpj
+            ? MotivoDaRecusa.CnpjNaoIdentificado
             : MotivoDaRecusa.CertificadoInvalido;
 
     /// <summary>
@@ -888,9 +888,9 @@ public sealed class UiGateway : IUiGateway
     /// </summary>
     private static string MensagemDeRecusaDeCadastro(CertImportFalha falha) => falha switch
     {
-        CertImportFalha.NaoIcp => "O certificado não é ICP-Brasil.",
-        CertImportFalha.SemExtendedKeyUsage => "O certificado não serve para autenticação de cliente.",
-        CertImportFalha.Expirado => "O certificado está fora da validade. Renove-o para coletar as notas.",
+        CertImportFalha.NaoEhIcpBrasil => "O certificado não é ICP-Brasil.",
+        CertImportFalha.SemClientAuthentication => "O certificado não serve para autenticação de cliente.",
+        CertImportFalha.ForaDaValidade => "O certificado está fora da validade. Renove-o para coletar as notas.",
         CertImportFalha.SemChavePrivada => "A chave privada deste certificado não está disponível neste computador.",
         CertImportFalha.CnpjNaoIdentificado => "Não foi possível identificar o CNPJ do certificado.",
         _ => "Não foi possível usar este certificado."
@@ -902,9 +902,9 @@ public sealed class UiGateway : IUiGateway
     /// </summary>
     private static string MensagemDeRecusa(CertImportFalha falha) => falha switch
     {
-        CertImportFalha.NaoIcp => "O certificado não é ICP-Brasil.",
-        CertImportFalha.SemExtendedKeyUsage => "O certificado não serve para autenticação de cliente.",
-        CertImportFalha.Expirado => "O certificado está fora da validade.",
+        CertImportFalha.NaoEhIcpBrasil => "O certificado não é ICP-Brasil.",
+        CertImportFalha.SemClientAuthentication => "O certificado não serve para autenticação de cliente.",
+        CertImportFalha.ForaDaValidade => "O certificado está fora da validade.",
         CertImportFalha.SemChavePrivada => "O arquivo não contém a chave privada.",
         CertImportFalha.CnpjNaoIdentificado => "Não foi possível identificar o CNPJ do certificado.",
         CertImportFalha.CnpjDivergente => "O CNPJ do certificado não corresponde ao informado.",

@@ -160,10 +160,10 @@ public sealed class SqliteTelemetriaRepository : ITelemetriaRepository
                     Quarentena: leitor.GetInt64(5) != 0,
                     NotasColetadas: leitor.GetInt32(1),
                     CertsExpirando: leitor.GetInt32(2),
-                    ErrosPorMotivo: erros.TryGetValue(id, out Dictionary<string, long>? eMap)
+                    ErrosPorChave: erros.TryGetValue(id, out Dictionary<string, long>? eMap)
                         ? eMap.ToDictionary(p => p.Key, p => (int)p.Value)
                         : new Dictionary<string, int>(StringComparer.Ordinal),
-                    Latencias: latencias.TryGetValue(id, out Dictionary<int, long>? lMap)
+                    LatenciaPorBucket: latencias.TryGetValue(id, out Dictionary<int, long>? lMap)
                         ? lMap.ToDictionary(p => p.Key, p => p.Value)
                         : []));
             }
