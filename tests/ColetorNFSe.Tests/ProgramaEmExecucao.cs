@@ -1,0 +1,56 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace ColetorNFSe.Tests;
+
+/// <summary>O programa de verdade (ColetorNFSe.App) num processo, falando pelo console do painel.</summary>
+internal sealed class ProgramaEmExecucao : IDisposable
+{
+    private readonly Process _processo;
+
+    public ProgramaEmExecucao(string pastaBase, IDictionary<string, string>? ambiente = null)
+    {
+        var inicio = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ColetorNFSe.App.dll"))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+        };
+        inicio.Environment["Coletor__Paths__BaseDirectory"] = pastaBase;
+        inicio.Environment["Coletor__Bootstrap__AutostartHabilitado"] = "false";
+        foreach (var (chave, valor) in ambiente ?? new Dictionary<string, string>())
+            inicio.Environment[chave] = valor;
+        _processo = Process.Start(inicio)!;
+        _processo.ErrorDataReceived += (_, _) => { };
+        _processo.BeginErrorReadLine();
+    }
+
+    public Task<JsonElement> EnviarAsync(string tipo, object? carga = null) =>
+        EnviarLinhaAsync(JsonSerializer.Serialize(new { tipo, correlacao = tipo, carga }));
+
+    public async Task<JsonElement> EnviarLinhaAsync(string linha, params string[] respostasDeDialogo)
+    {
+        await _processo.StandardInput.WriteLineAsync(linha);
+        foreach (var resposta in respostasDeDialogo)
+            await _processo.StandardInput.WriteLineAsync(resposta);
+        await _processo.StandardInput.FlushAsync();
+        var saida = await _processo.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        return JsonDocument.Parse(saida ?? throw new InvalidOperationException("O programa fechou a saída.")).RootElement;
+    }
+
+    /// <summary>Fecha a entrada (fim do painel) e espera o programa sair; devolve o código de saída.</summary>
+    public async Task<int> EncerrarAsync()
+    {
+        _processo.StandardInput.Close();
+        await _processo.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        return _processo.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        if (!_processo.HasExited)
+            _processo.Kill(entireProcessTree: true);
+        _processo.Dispose();
+    }
+}
