@@ -7,16 +7,21 @@ namespace ColetorNFSe.Tests;
 /// <summary>A composição real da Infrastructure sobre uma pasta-base temporária.</summary>
 internal sealed class AmbienteDeTeste : IDisposable
 {
-    public AmbienteDeTeste(IDictionary<string, string?>? configuracao = null)
+    public AmbienteDeTeste(IDictionary<string, string?>? configuracao = null, Action<IServiceCollection>? substitutos = null, string? pasta = null)
     {
-        Pasta = Directory.CreateTempSubdirectory("coletor-teste-").FullName;
+        _pastaPropria = pasta is null;
+        Pasta = pasta ?? Directory.CreateTempSubdirectory("coletor-teste-").FullName;
         var valores = new Dictionary<string, string?> { ["Coletor:Paths:BaseDirectory"] = Pasta };
         foreach (var (chave, valor) in configuracao ?? new Dictionary<string, string?>())
             valores[chave] = valor;
-        Servicos = new ServiceCollection()
+        var servicos = new ServiceCollection();
+        substitutos?.Invoke(servicos);
+        Servicos = servicos
             .AddColetorInfrastructure(new ConfigurationBuilder().AddInMemoryCollection(valores).Build())
             .BuildServiceProvider();
     }
+
+    private readonly bool _pastaPropria;
 
     public string Pasta { get; }
 
@@ -28,6 +33,7 @@ internal sealed class AmbienteDeTeste : IDisposable
     {
         Servicos.Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(Pasta, recursive: true); } catch (IOException) { }
+        if (_pastaPropria)
+            try { Directory.Delete(Pasta, recursive: true); } catch (IOException) { }
     }
 }

@@ -24,6 +24,8 @@ internal sealed class StubEmExecucao : IDisposable
 
     public static StubEmExecucao Servidor(params string[] argumentos) => new("ColetorNFSe.Stubs.Servidor", argumentos);
 
+    public static StubEmExecucao Adn() => new("ColetorNFSe.Stubs.Adn");
+
     /// <summary>A chamada própria do teste que dá vagas ao plano da conta.</summary>
     public async Task DefinirPlanoAsync(int limite)
     {
