@@ -37,7 +37,13 @@ public class ProgramaTests
         Assert.Equal(System.Text.Json.JsonValueKind.Null, cancelada.GetProperty("dados").GetProperty("caminho").ValueKind);
 
         Assert.Equal("Mensagem malformada.", (await programa.EnviarLinhaAsync("não é json")).GetProperty("erro").GetString());
+        Assert.EndsWith("precos.html", (await programa.EnviarAsync("AbrirPlanos")).GetProperty("dados").GetProperty("caminho").GetString());
+
+        // Uma segunda execução avisa a primeira e sai.
+        using (var segunda = new ProgramaEmExecucao(Directory.CreateTempSubdirectory("coletor-segunda-").FullName))
+            Assert.Equal(0, await segunda.EncerrarAsync());
         Assert.Equal(0, await programa.EncerrarAsync());
+        Assert.Contains("Outra execução pediu para mostrar o painel.", File.ReadAllText(Directory.GetFiles(Path.Combine(pasta, "logs")).Single()));
         Assert.True(File.Exists(Path.Combine(pasta, "coletor.db")));
         Assert.Contains("Coletor encerrado.", File.ReadAllText(Directory.GetFiles(Path.Combine(pasta, "logs")).Single()));
     }

@@ -41,6 +41,12 @@ public class ServidorTests : IClassFixture<ServidorTests.Stub>
         Assert.Equal((false, "E-mail ou credencial não conferem."), (errado.Sucesso, errado.MotivoGenerico));
         Assert.NotNull(errado.TraceId);
         Assert.False((await gateway.ObterSessaoAsync()).Logado);
+
+        await Sessao.GuardarAsync(ambiente);
+        Assert.True((await gateway.ObterSessaoAsync()).Logado);
+        await gateway.LogoutAsync();
+        Assert.False((await gateway.ObterSessaoAsync()).Logado);
+        Assert.Contains(await ambiente.Get<IEventoUiRepository>().ListarRecentesAsync(0, 10), e => e.Tipo == "SessaoEncerrada");
     }
 
     [Fact]
