@@ -35,16 +35,16 @@ public sealed class ColetaScheduler : IScheduler
 
     private static bool EhElegivel(ColetaEstado estado, DateTimeOffset agoraUtc)
     {
-        // Clients pending regularization are never picked, whatever their schedule.
+        // Paused clients are never picked, whatever their schedule.
         if (estado.Estado == EstadoColeta.Pausado)
             return false;
 
-        // Inicializado ainda tem o histórico completo para percorrer: elegível
+        // Drenando ainda tem o histórico completo para percorrer: elegível
         // assim que a engine terminar a Varredura de Início. Demais estados
         // respeitam o agendamento da próxima consulta.
         if (estado.Estado == EstadoColeta.Drenando)
         {
-            // A null schedule counts as due here, so a freshly initialized client is picked on its
+            // A null schedule counts as due here, so a freshly registered client is picked on its
             // first cycle.
             return estado.ProximaConsultaEm == null || estado.ProximaConsultaEm <= agoraUtc;
         }
