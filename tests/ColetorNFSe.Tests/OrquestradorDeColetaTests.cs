@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
 using ColetorNFSe.Core.Abstractions;
 using ColetorNFSe.Core.Adn;
@@ -69,10 +68,7 @@ public class OrquestradorDeColetaTests
     private static DistribuicaoNSU NotaDoStub(long nsu)
     {
         var xml = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "documentos", "001-nfse-a-para-b.xml"));
-        using var compactado = new MemoryStream();
-        using (var gzip = new GZipStream(compactado, CompressionLevel.Optimal, leaveOpen: true))
-            gzip.Write(xml);
-        return new DistribuicaoNSU(nsu, "x", TipoDocumentoDFe.Nfse, null, Convert.ToBase64String(compactado.ToArray()), null);
+        return new DistribuicaoNSU(nsu, "x", TipoDocumentoDFe.Nfse, null, Compactacao.GzipBase64(xml), null);
     }
 
     [Fact]

@@ -15,7 +15,19 @@ namespace ColetorNFSe.Tests;
 
 internal sealed class RelogioFixo(DateTimeOffset agora) : IClock
 {
-    public DateTimeOffset UtcNow { get; set; } = agora;
+    public DateTimeOffset UtcNow { get; } = agora;
+}
+
+internal static class Compactacao
+{
+    /// <summary>O campo ArquivoXml do ADN: gzip e depois base64.</summary>
+    public static string GzipBase64(byte[] xml)
+    {
+        using var compactado = new MemoryStream();
+        using (var gzip = new GZipStream(compactado, CompressionLevel.Optimal, leaveOpen: true))
+            gzip.Write(xml);
+        return Convert.ToBase64String(compactado.ToArray());
+    }
 }
 
 public class RegrasDaInfraestruturaTests
@@ -69,10 +81,7 @@ public class RegrasDaInfraestruturaTests
     public void DfeDecoder_reverte_gzip_base64_e_recusa_o_resto()
     {
         var xml = Encoding.UTF8.GetBytes("<NFSe/>");
-        using var ms = new MemoryStream();
-        using (var gz = new GZipStream(ms, CompressionLevel.Optimal, leaveOpen: true))
-            gz.Write(xml);
-        var b64 = Convert.ToBase64String(ms.ToArray());
+        var b64 = Compactacao.GzipBase64(xml);
 
         var decoder = new DfeDecoder();
         Assert.Equal(xml, decoder.Decodificar(b64[..10] + "\r\n" + b64[10..]));
