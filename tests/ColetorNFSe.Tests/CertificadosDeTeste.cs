@@ -1,6 +1,7 @@
 using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using ColetorNFSe.Infrastructure.Certificados;
 
 namespace ColetorNFSe.Tests;
 
@@ -35,4 +36,17 @@ internal static class CertificadosDeTeste
     }
 
     public static byte[] Pfx(X509Certificate2 cert, string senha) => cert.Export(X509ContentType.Pkcs12, senha);
+}
+
+/// <summary>Tira do repositório do usuário, no fim do teste, os certificados que o teste instalou.</summary>
+internal sealed class CertificadosInstalados(params X509Certificate2[] certificados) : IDisposable
+{
+    private readonly string[] _thumbprints = certificados.Select(c => c.Thumbprint).ToArray();
+
+    public void Dispose()
+    {
+        using var ambiente = new AmbienteDeTeste();
+        foreach (var thumbprint in _thumbprints)
+            ambiente.Get<WindowsCertificateStore>().Remover(thumbprint);
+    }
 }

@@ -30,15 +30,14 @@ public class ColetaDePontaAPontaTests
             ["Coletor__Engine__IntervaloEntrePaginasMs"] = "0",
         });
         using var certificado = CertificadosDeTeste.Criar(CnpjComNotas);
+        using var semNotas = CertificadosDeTeste.Criar("12345678000190");
+        using var instalados = new CertificadosInstalados(certificado, semNotas);
         var pfx = Convert.ToBase64String(CertificadosDeTeste.Pfx(certificado, "senha-do-pfx"));
 
         var senhaErrada = await programa.EnviarAsync("ImportarCertificado", new { pfxBase64 = pfx, senha = "errada", cnpj = CnpjComNotas });
         Assert.Equal("Não foi possível importar o certificado. Verifique o arquivo e a senha.", Dados(senhaErrada).GetProperty("motivoGenerico").GetString());
-        using (var semNotas = CertificadosDeTeste.Criar("12345678000190"))
-        {
-            var recusa = await programa.EnviarAsync("ImportarCertificado", new { pfxBase64 = Convert.ToBase64String(CertificadosDeTeste.Pfx(semNotas, "s")), senha = "s", cnpj = "12345678000190" });
-            Assert.Equal("SemNotasNoAdn", Dados(recusa).GetProperty("motivo").GetString());
-        }
+        var recusa = await programa.EnviarAsync("ImportarCertificado", new { pfxBase64 = Convert.ToBase64String(CertificadosDeTeste.Pfx(semNotas, "s")), senha = "s", cnpj = "12345678000190" });
+        Assert.Equal("SemNotasNoAdn", Dados(recusa).GetProperty("motivo").GetString());
 
         var importado = Dados(await programa.EnviarAsync("ImportarCertificado", new { pfxBase64 = pfx, senha = "senha-do-pfx", cnpj = CnpjComNotas, apelido = "Empresa A" }));
         Assert.True(importado.GetProperty("sucesso").GetBoolean());

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using Microsoft.Win32;
 
 namespace ColetorNFSe.Tests;
 
@@ -7,6 +8,7 @@ namespace ColetorNFSe.Tests;
 internal sealed class ProgramaEmExecucao : IDisposable
 {
     private readonly Process _processo;
+    private readonly AutostartDoUsuario _autostart = new();
 
     public ProgramaEmExecucao(string pastaBase, IDictionary<string, string>? ambiente = null)
     {
@@ -52,5 +54,30 @@ internal sealed class ProgramaEmExecucao : IDisposable
         if (!_processo.HasExited)
             _processo.Kill(entireProcessTree: true);
         _processo.Dispose();
+        _autostart.Dispose();
+    }
+}
+
+/// <summary>Lê o valor de autostart do usuário (HKCU Run) e o põe de volta no fim do teste.</summary>
+internal sealed class AutostartDoUsuario : IDisposable
+{
+    private const string CaminhoDaChave = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string NomeDoValor = "ColetorNFSe";
+
+    private readonly object? _valor;
+
+    public AutostartDoUsuario()
+    {
+        using var chave = Registry.CurrentUser.OpenSubKey(CaminhoDaChave);
+        _valor = chave?.GetValue(NomeDoValor);
+    }
+
+    public void Dispose()
+    {
+        using var chave = Registry.CurrentUser.OpenSubKey(CaminhoDaChave, writable: true);
+        if (_valor is not null)
+            chave!.SetValue(NomeDoValor, _valor, RegistryValueKind.String);
+        else
+            chave?.DeleteValue(NomeDoValor, throwOnMissingValue: false);
     }
 }

@@ -77,6 +77,7 @@ public class ProgramaTests
     [Fact]
     public void AutostartRegistrar_registra_e_remove()
     {
+        using var autostart = new AutostartDoUsuario();
         using var ambiente = new AmbienteDeTeste();
         var registrar = new AutostartRegistrar(ambiente.Get<ILocalLogger>());
         registrar.Sincronizar(true);
