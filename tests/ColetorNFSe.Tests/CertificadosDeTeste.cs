@@ -41,12 +41,10 @@ internal static class CertificadosDeTeste
 /// <summary>Tira do repositório do usuário, no fim do teste, os certificados que o teste instalou.</summary>
 internal sealed class CertificadosInstalados(params X509Certificate2[] certificados) : IDisposable
 {
-    private readonly string[] _thumbprints = certificados.Select(c => c.Thumbprint).ToArray();
-
     public void Dispose()
     {
         using var ambiente = new AmbienteDeTeste();
-        foreach (var thumbprint in _thumbprints)
-            ambiente.Get<WindowsCertificateStore>().Remover(thumbprint);
+        foreach (var certificado in certificados)
+            ambiente.Get<WindowsCertificateStore>().Remover(certificado.Thumbprint);
     }
 }

@@ -61,9 +61,9 @@ public sealed class CertificadoSaudeService : ICertificadoSaudeService
             ct.ThrowIfCancellationRequested();
             try
             {
-                // Cert sumiu do cofre → MissingFromStore.
+                // Cert sumiu do cofre → NaoEncontrado.
                 noStore.TryGetValue(cadastrado.Thumbprint, out var ao_vivo);
-                // A null entry from a missing thumbprint is evaluated as MissingFromStore.
+                // A null entry from a missing thumbprint is evaluated as NaoEncontrado.
                 var status = _saude.Evaluate(ao_vivo, agora);
                 if (status == CertStatus.Expirando)
                     expirando++;

@@ -19,7 +19,7 @@ public sealed class CertificateHealthService : ICertificateHealthService
         if (agoraUtc < cert.NotBefore || agoraUtc >= cert.NotAfter)
             return CertStatus.Vencido;
 
-        // With 30 days and NotAfter on day 100, day 70 and later are Expiring and earlier days are
+        // With 30 days and NotAfter on day 100, day 70 and later are Expirando and earlier days are
         // Valid.
         var limite = cert.NotAfter.AddDays(-_diasAlerta);
         return agoraUtc >= limite ? CertStatus.Expirando : CertStatus.Valido;

@@ -386,7 +386,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
         var eventos = new List<EventoParaPersistir>();
         foreach (var doc in resposta.LoteDFe)
         {
-            // Only the two NFS-e document types are handled; others are logged and skipped, but
+            // Only NFS-e and event documents are handled; others are logged and skipped, but
             // their NSU is still passed when the page commits.
             if (doc.TipoDocumento is not (TipoDocumentoDFe.Nfse or TipoDocumentoDFe.Evento))
             {
@@ -494,7 +494,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
     private Task AgendarBackoffInesperadoAsync(
         int clienteId, int tentativa, DateTimeOffset? leaseExpiraEm, CancellationToken ct)
     {
-        // Reaching the MaxTentativasErro ceiling blocks the client, with the same ErroInterno
+        // Reaching the MaxTentativasErro ceiling blocks the client, with the same FalhaInesperada
         // reason as a retry. A ceiling of 1 blocks on the first unexpected failure.
         if (tentativa >= _opcoes.MaxTentativasErro)
         {

@@ -59,7 +59,7 @@ public sealed partial class EventoWriter : IEventoWriter
                 $"Evento sem chave de acesso da NFS-e referenciada (NSU {item.Nsu}).");
         }
 
-        // A missing event type still yields a file name, using Outros, rather than failing.
+        // A missing event type still yields a file name, using Desconhecido, rather than failing.
         var tipoEvento = item.TipoEvento ?? TipoEventoDFe.Desconhecido;
         // The sequence number keeps two different events of the same type on the same invoice from
         // overwriting each other's file.

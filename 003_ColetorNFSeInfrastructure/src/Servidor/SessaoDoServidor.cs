@@ -78,7 +78,7 @@ public sealed class SessaoDoServidor : ILicenseService, IDisposable
 
   public bool PodeOperar()
   {
-    // Evaluated on every call from the device clock, so a session can go from EmGraca to Bloqueada
+    // Evaluated on every call from the device clock, so a session can go from Graca to Bloqueado
     // with no server contact at all.
     LicencaModo modo = AvaliarModo(_clock.UtcNow);
     return modo is LicencaModo.Ativo or LicencaModo.Graca;
@@ -118,7 +118,7 @@ public sealed class SessaoDoServidor : ILicenseService, IDisposable
       return LicencaModo.Bloqueado;
     }
 
-    // A stamp ahead of the clock gives a negative span, which falls into EmDia until the clock
+    // A stamp ahead of the clock gives a negative span, which falls into Ativo until the clock
     // catches up.
     TimeSpan desde = agoraUtc - carimbo;
 
@@ -131,7 +131,7 @@ public sealed class SessaoDoServidor : ILicenseService, IDisposable
     }
 
     // Past the short window, JanelaDeGracaDias counts from the same stamp; with 7 days, a stamp 3
-    // days old gives EmGraca and one 8 days old gives Bloqueada.
+    // days old gives Graca and one 8 days old gives Bloqueado.
     if (desde <= TimeSpan.FromDays(_opcoes.JanelaDeGracaDias))
     {
       return LicencaModo.Graca;
