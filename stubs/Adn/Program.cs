@@ -3,7 +3,7 @@
 // HTTP simples em loopback: o certificado de cliente não é apresentado e o CNPJ vem de
 // cnpjConsulta. Os documentos são os XMLs de uma pasta; o NSU segue a ordem dos nomes dos arquivos.
 //
-// Uso: dotnet run --project stubs/Adn -- --urls http://127.0.0.1:5090 --documentos stubs/Adn/documentos
+// Uso: dotnet run --project stubs/Adn -- --urls http://127.0.0.1:5090 [--documentos <caminho absoluto da pasta>]
 // Aponte o coletor com Coletor__Adn__BaseUrl=http://127.0.0.1:5090/
 using System.IO.Compression;
 using System.Xml.Linq;

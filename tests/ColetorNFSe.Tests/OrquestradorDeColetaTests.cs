@@ -13,6 +13,7 @@ public class OrquestradorDeColetaTests
 {
     private const string Cnpj = "11222333000181";
     private const string Thumbprint = "0123456789ABCDEF0123456789ABCDEF01234567";
+    private const string ChaveDaNota = "35503081211222333000181000000000000126010000000011";
 
     private sealed class AdnRoteirizado : IAdnClient
     {
@@ -65,10 +66,23 @@ public class OrquestradorDeColetaTests
     private static RespostaDFe Resposta(StatusProcessamentoDFe status, IReadOnlyList<DistribuicaoNSU>? lote = null, params MensagemProcessamento[] erros) =>
         new(status, lote ?? [], [], erros, null, null, null);
 
-    private static DistribuicaoNSU NotaDoStub(long nsu)
+    private static DistribuicaoNSU NotaDoStub(long nsu, string arquivo = "001-nfse-a-para-b.xml", TipoEventoDFe? evento = null)
     {
-        var xml = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "documentos", "001-nfse-a-para-b.xml"));
-        return new DistribuicaoNSU(nsu, "x", TipoDocumentoDFe.Nfse, null, Compactacao.GzipBase64(xml), null);
+        var xml = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "documentos", arquivo));
+        return new DistribuicaoNSU(nsu, evento is null ? "x" : ChaveDaNota, evento is null ? TipoDocumentoDFe.Nfse : TipoDocumentoDFe.Evento, evento, Compactacao.GzipBase64(xml), null);
+    }
+
+    [Fact]
+    public async Task Evento_de_substituicao_deixa_a_nota_substituida()
+    {
+        using var cenario = await CenarioAsync();
+        cenario.Adn.Respostas.Enqueue(() => Resposta(StatusProcessamentoDFe.DocumentosLocalizados,
+            [NotaDoStub(1), NotaDoStub(2, "003-evento-cancela-001.xml", TipoEventoDFe.CancelamentoPorSubstituicao)]));
+        cenario.Adn.Respostas.Enqueue(() => Resposta(StatusProcessamentoDFe.NenhumDocumentoLocalizado));
+        await cenario.ColetarAsync();
+
+        var nota = Assert.Single(await cenario.Ambiente.Get<INotaRepository>().ListarPorClienteAsync(cenario.ClienteId));
+        Assert.Equal(SituacaoNota.Substituida, nota.Situacao);
     }
 
     [Fact]

@@ -38,7 +38,8 @@ public sealed class SessaoDoServidor : ILicenseService, IDisposable
   /// Uma renovação por vez. Sem isso, duas chamadas com o access vencido mandam os dois refreshes
   /// juntos; o servidor aceita um e gira o par, o outro leva REFRESH_REUSO_DETECTADO e a sessão do
   /// dispositivo cai por uma coincidência de timing. Dentro da trava, um segundo passo decide usando
-  /// o que o outro acabou de desenrolar.
+  /// o que o outro acabou de desenrolar. O heartbeat grava sob a mesma trava, para não devolver ao
+  /// disco um par já girado.
   /// </summary>
   private readonly SemaphoreSlim _travaDeRefresh = new(1, 1);
 
@@ -255,23 +256,31 @@ public sealed class SessaoDoServidor : ILicenseService, IDisposable
       await _telemetria.ConfirmarEnvioAsync(telemetria, ct).ConfigureAwait(false);
     }
 
-    // Read after the network round trip: if logout or a refresh failure swapped the licence
-    // meanwhile, the update applies to the newest instance.
-    Licenca? licenca = _licenca;
-    if (licenca is null)
+    // Read after the network round trip, and under the refresh lock: if logout or a renewal swapped
+    // the licence meanwhile, the update applies to the newest instance and keeps its tokens.
+    await _travaDeRefresh.WaitAsync(ct).ConfigureAwait(false);
+    try
     {
-      return;
-    }
+      Licenca? licenca = _licenca;
+      if (licenca is null)
+      {
+        return;
+      }
 
-    // Every successful heartbeat rewrites revocation and account state from the server, so it can
-    // also lift a block recorded earlier.
-    await AtualizarAsync(licenca with
+      // Every successful heartbeat rewrites revocation and account state from the server, so it can
+      // also lift a block recorded earlier.
+      await AtualizarAsync(licenca with
+      {
+        UltimoHeartbeatOk = _clock.UtcNow,
+        DeviceRevogado = resposta.DeviceRevogado,
+        Assinatura = resposta.Assinatura,
+        Plano = MapearPlano(resposta.Plano)
+      }, ct).ConfigureAwait(false);
+    }
+    finally
     {
-      UltimoHeartbeatOk = _clock.UtcNow,
-      DeviceRevogado = resposta.DeviceRevogado,
-      Assinatura = resposta.Assinatura,
-      Plano = MapearPlano(resposta.Plano)
-    }, ct).ConfigureAwait(false);
+      _travaDeRefresh.Release();
+    }
 
     if (resposta.DeviceRevogado)
     {

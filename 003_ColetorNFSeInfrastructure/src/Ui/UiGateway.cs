@@ -858,7 +858,7 @@ public sealed class UiGateway : IUiGateway
                 System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(
                     zip, caminho, Path.GetFileName(caminho), System.IO.Compression.CompressionLevel.Optimal);
             }
-            catch (FileNotFoundException)
+            catch (IOException e) when (e is FileNotFoundException or DirectoryNotFoundException)
             {
                 // Movida/removida durante a exportação: pula esta nota e
                 // continua com as demais.
