@@ -66,18 +66,19 @@ public class OrquestradorDeColetaTests
     private static RespostaDFe Resposta(StatusProcessamentoDFe status, IReadOnlyList<DistribuicaoNSU>? lote = null, params MensagemProcessamento[] erros) =>
         new(status, lote ?? [], [], erros, null, null, null);
 
-    private static DistribuicaoNSU NotaDoStub(long nsu, string arquivo = "001-nfse-a-para-b.xml", TipoEventoDFe? evento = null)
+    private static DistribuicaoNSU NotaDoStub(long nsu)
     {
-        var xml = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "documentos", arquivo));
-        return new DistribuicaoNSU(nsu, evento is null ? "x" : ChaveDaNota, evento is null ? TipoDocumentoDFe.Nfse : TipoDocumentoDFe.Evento, evento, Compactacao.GzipBase64(xml), null);
+        var xml = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "documentos", "001-nfse-a-para-b.xml"));
+        return new DistribuicaoNSU(nsu, "x", TipoDocumentoDFe.Nfse, null, Compactacao.GzipBase64(xml), null);
     }
 
     [Fact]
     public async Task Evento_de_substituicao_deixa_a_nota_substituida()
     {
         using var cenario = await CenarioAsync();
-        cenario.Adn.Respostas.Enqueue(() => Resposta(StatusProcessamentoDFe.DocumentosLocalizados,
-            [NotaDoStub(1), NotaDoStub(2, "003-evento-cancela-001.xml", TipoEventoDFe.CancelamentoPorSubstituicao)]));
+        var xml = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "documentos", "003-evento-cancela-001.xml"));
+        var evento = new DistribuicaoNSU(2, ChaveDaNota, TipoDocumentoDFe.Evento, TipoEventoDFe.CancelamentoPorSubstituicao, Compactacao.GzipBase64(xml), null);
+        cenario.Adn.Respostas.Enqueue(() => Resposta(StatusProcessamentoDFe.DocumentosLocalizados, [NotaDoStub(1), evento]));
         cenario.Adn.Respostas.Enqueue(() => Resposta(StatusProcessamentoDFe.NenhumDocumentoLocalizado));
         await cenario.ColetarAsync();
 
