@@ -48,7 +48,7 @@ public sealed record TelemetriaDoDia(
     int NotasColetadas,
     int CertsExpirando,
     IReadOnlyDictionary<string, int> ErrosPorChave,
-    // Chave: o índice do bucket (meio em ms / 200, com o bucket 50+ agrupado em 50).
+    // Chave: o limite superior do bucket, em ms (HistogramaDeLatencia.Buckets).
     IReadOnlyDictionary<int, long> LatenciaPorBucket)
 {
     /// <summary>
