@@ -1,5 +1,4 @@
 using System;
-using ColetorNFSe.Core.Certificados;
 
 namespace ColetorNFSe.Core.Adn;
 

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace ColetorNFSe.Core.Atualizacao
 {
     public interface IVerificadorDeAssinaturaDoManifesto

@@ -24,10 +24,10 @@ namespace ColetorNFSe.Core.Certificados
     public interface ICertificateStoreReader
     {
         // procura certificado por thumbprint
-        System.Security.Cryptography.X509Certificates.X509Certificate2 Find(string thumbprint);
+        X509Certificate2 Find(string thumbprint);
 
         // lista o conteúdo do repositório
-        System.Collections.Generic.IReadOnlyList<ColetorNFSe.Core.Certificados.CertInfo> ListAll();
+        IReadOnlyList<CertInfo> ListAll();
     }
 
     /// <summary>

@@ -1,7 +1,5 @@
 namespace ColetorNFSe.Core.Coleta;
 
-using System.Data.Common;
-
 /// <summary>
 /// Three counts compared by value; constructor argument order sets each meaning.
 /// </summary>

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using ColetorNFSe.Core.Persistencia;
 
 namespace ColetorNFSe.Core.Coleta
 {
@@ -16,6 +17,6 @@ namespace ColetorNFSe.Core.Coleta
         /// <summary>
         /// Returns the account plan after removal, so limits shown to the user can be refreshed.
         /// </summary>
-        Task<ColetorNFSe.Core.Persistencia.PlanoDaConta> RemoverAsync(long servidorId, CancellationToken ct = default);
+        Task<PlanoDaConta> RemoverAsync(long servidorId, CancellationToken ct = default);
     }
 }

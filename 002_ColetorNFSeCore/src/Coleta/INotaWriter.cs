@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using ColetorNFSe.Core.Persistencia;
 
 namespace ColetorNFSe.Core.Coleta
 {
@@ -8,6 +9,6 @@ namespace ColetorNFSe.Core.Coleta
         /// <summary>
         /// Builds the note record from the xml; persisting it is the caller's job.
         /// </summary>
-        Task<ColetorNFSe.Core.Persistencia.NotaParaPersistir> PrepararAsync(string cnpj, long nsu, byte[] xmlBytes, CancellationToken ct = default);
+        Task<NotaParaPersistir> PrepararAsync(string cnpj, long nsu, byte[] xmlBytes, CancellationToken ct = default);
     }
 }

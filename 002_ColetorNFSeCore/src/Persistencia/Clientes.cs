@@ -1,7 +1,6 @@
 namespace ColetorNFSe.Core.Persistencia;
 
 using System;
-using System.Data.Common;
 
 /// <summary>
 /// Representa um cliente (empresa) cujo certificado A1 sera utilizado para consultar
