@@ -7,5 +7,5 @@ namespace ColetorNFSe.Core.Coleta;
 public enum ResultadoLease
 {
     Concedido,
-    Negado // DEVICE_REVOGADO, SEAT_LIMIT, REFRESH_INVALIDO ou transiente — registra falha e espera um período (até acordão 4.3)
+    Negado // DEVICE_REVOGADO, SEAT_LIMIT, REFRESH_INVALIDO ou transiente — registra falha e espera um período
 }

@@ -1,18 +1,18 @@
 namespace ColetorNFSe.Core.Observabilidade;
 
 /// <summary>
-/// A porta de telemetria do coletor: a classe de falha (não a mensagem) é o que é acumulado
-/// (acordão 3.18); a duração, de ADN e de chamada ao servidor, vai a um bucket fixo; a sanitização
+/// A porta de telemetria do coletor: a classe de falha (não a mensagem) é o que é acumulado;
+/// a duração, de ADN e de chamada ao servidor, vai a um bucket fixo; a sanitização
 /// acontece na entrada (ISensitiveDataScrubber, §12.7) — nada daqui recebe material sensível.
-/// "Durante o dia" (acordão 3.18), a gravação é acumuladora: um bloco por UTC day com atualização
+/// "Durante o dia", a gravação é acumuladora: um bloco por UTC day com atualização
 /// por contador, para não abrir uma transação por evento no hot path da coleta.
 /// </summary>
 public interface ITelemetryService
 {
-    /// <summary>Acumula notas recebidas no bloco de hoje (nada já endossado é tocado — acordão 3.18).</summary>
+    /// <summary>Acumula notas recebidas no bloco de hoje (nada já endossado é tocado).</summary>
     public Task RegistrarNotasColetadasAsync(int quantidade, CancellationToken ct = default);
 
-    /// <summary>Acumula uma falha na classe do acordão 3.18 — recusa de certificado não entra: falha de UI.</summary>
+    /// <summary>Acumula uma falha na sua classe — recusa de certificado não entra: falha de UI.</summary>
     public Task RegistrarFalhaAsync(MotivoDeFalhaColeta motivo, CancellationToken ct = default);
 
     /// <summary>Acumula a duração de uma chamada de rede (ADN ou servidor) em um bucket fixo.</summary>
@@ -26,8 +26,8 @@ public interface ITelemetryService
     /// o de hoje — o mais velho primeiro (drenar o backlog antes de refrescar o atual); vazio caso
     /// contrário. Com tudo confirmado o
     /// registro é manutenção local: o backlog cumulativo depois do endosso responde com vazio, e um
-    /// versão da base normaliza quem, tendo enviado já depois da atualização, registrou de novo
-    /// (acordão 3.18/3.19). Não grava nada na base do servidor (Core.md §1.5); depende dela.
+    /// versão da base normaliza quem, tendo enviado já depois da atualização, registrou de novo.
+    /// Não grava nada na base do servidor (Core.md §1.5); depende dela.
     /// </summary>
     public Task<TelemetriaPendente> ObterParaEnvioAsync(CancellationToken ct = default);
 

@@ -5,7 +5,7 @@ namespace ColetorNFSe.Core.Observabilidade;
 /// <summary>
 /// Motivo de uma falha de coleta registrada na telemetria. O enum é a fonte da lista fechada;
 /// <see cref="MotivoDeFalhaColetaExtensions.ParaChaveDeTelemetria"/> gera a string exata que vai no payload.
-/// A classe de falha de coleta que vira contador na telemetria (acordão 3.18). A recusa do
+/// A classe de falha de coleta que vira contador na telemetria. A recusa do
 /// certificado (RejeicaoCertificado) fica fora da contagem de saúde da coleta: é falha da UI
 /// (do canal por onde o certificado chega), não da coleta, e só entra por decisão da própria
 /// tela (UI.md §8).
@@ -20,7 +20,7 @@ public enum MotivoDeFalhaColeta
     /// </summary>
     LeaseNegado,
     ServidorIndisponivel,
-    CertificadoInvalido,    // handshake mTLS tratado localmente, sem tocar em NSU (acordão 4.7 → ErroCert)
+    CertificadoInvalido,    // handshake mTLS tratado localmente, sem tocar em NSU (→ ErroCert)
     AdnCertificado,         // resposta HTTP 403/SSL no uso do certificado
     AdnTransiente,
     AdnRespostaInvalida,
@@ -30,7 +30,7 @@ public enum MotivoDeFalhaColeta
     /// Counted as a UI failure and kept out of collection health, so health reports must exclude
     /// it.
     /// </summary>
-    RejeicaoCertificado,    // recusa do certificado pela tela (UI.md §8) — contador de falha da UI, fora da saúde da coleta (acordão 3.18)
+    RejeicaoCertificado,    // recusa do certificado pela tela (UI.md §8) — contador de falha da UI, fora da saúde da coleta
     Rejeicao,
     FalhaInesperada
 }

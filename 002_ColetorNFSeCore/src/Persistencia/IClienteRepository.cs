@@ -26,7 +26,7 @@ public interface IClienteRepository
     /// Reconciliação de sincronia com o catálogo (Núcleo.md §1.4, Servidor.md §5.2): cria o cliente
     /// se o CNPJ não existe e atualiza apelido, servidor_id e ativo — ativo/inativo seguem o
     /// servidor. <paramref name="razaoSocial"/> nulo preserva a razão já persistida (o
-    /// catálogo antigo trazia só apelido — acordão 8.7). Retorna o id.
+    /// catálogo antigo trazia só apelido). Retorna o id.
     /// </summary>
     public Task<int> SincronizarDoCatalogoAsync(string cnpj, string? apelido, bool ativo, long? servidorId = null, CancellationToken ct = default);
 
