@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Security.Authentication;
 using ColetorNFSe.Core.Abstractions;
 using ColetorNFSe.Core.Adn;
@@ -27,8 +25,8 @@ public sealed class AdnHttpClient : IAdnClient, IDisposable
         _logger = logger;
         _clock = clock;
         // A configured value of zero or less is raised to 1, so calls are never blocked forever.
-        var maxGLobal = Math.Max(1, opcoes.Value.Adn.MaxConcorrenciaGlobal);
-        _limiteGlobal = new SemaphoreSlim(maxGLobal, maxGLobal);
+        var maxGlobal = Math.Max(1, opcoes.Value.Adn.MaxConcorrenciaGlobal);
+        _limiteGlobal = new SemaphoreSlim(maxGlobal, maxGlobal);
     }
 
     /// <summary>Compat. com a interface: equivalente a <see cref="ObterDFeAsync(string, long, string?, bool, CancellationToken)"/> com <c>lote: true</c>.</summary>

@@ -179,7 +179,7 @@ public sealed class ServicoDeAtualizacao : IUpdateService, IDisposable
     public void Dispose() => _travaDeInstalacao.Dispose();
 
     /// <summary>
-    /// verifica o Authenticode <b>sem exigir</b> — só registra o resultado (passou/falhou),
+    /// Verifica o Authenticode <b>sem exigir</b> — só registra o resultado (passou/falhou),
     /// para mostrar se exigir quebraria a frota antes de a constante de
     /// <see cref="ModoAuthenticode"/> ser invertida. <b>Jamais</b> recusa a atualização; falha
     /// inesperada (exceção) também é só registrada. No modo <see cref="ModoAuthenticode.Desligado"/>
@@ -297,13 +297,13 @@ public sealed class ServicoDeAtualizacao : IUpdateService, IDisposable
         }
 
         // O pacote inteiro do Velopack leva "-full" no nome.
-        var sufixoDeLogotipo = extensao.Equals(".nupkg", StringComparison.OrdinalIgnoreCase) ? "-full" : "";
+        var sufixoDoPacoteCompleto = extensao.Equals(".nupkg", StringComparison.OrdinalIgnoreCase) ? "-full" : "";
 
         // Analisar is safe here because ValidarOferta already confirmed TentarAnalisar accepts
         // this version.
         return Path.Combine(
             pasta,
-            $"ColetorNFSe-{VersaoDoApp.Analisar(manifesto.Versao)}{sufixoDeLogotipo}{extensao}");
+            $"ColetorNFSe-{VersaoDoApp.Analisar(manifesto.Versao)}{sufixoDoPacoteCompleto}{extensao}");
     }
 
     /// <summary>

@@ -62,9 +62,9 @@ public sealed class CertificadoSaudeService : ICertificadoSaudeService
             try
             {
                 // Cert sumiu do cofre → NaoEncontrado.
-                noStore.TryGetValue(cadastrado.Thumbprint, out var ao_vivo);
+                noStore.TryGetValue(cadastrado.Thumbprint, out var aoVivo);
                 // A null entry from a missing thumbprint is evaluated as NaoEncontrado.
-                var status = _saude.Evaluate(ao_vivo, agora);
+                var status = _saude.Evaluate(aoVivo, agora);
                 if (status == CertStatus.Expirando)
                     expirando++;
 

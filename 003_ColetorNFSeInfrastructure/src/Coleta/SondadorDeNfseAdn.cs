@@ -86,15 +86,15 @@ public sealed class SondadorDeNfseAdn : ISondadorDeNfse
             dono = true;
 
             // O timeout é derivado de ct: o cancelamento do consumidor continua valendo.
-            using var contencion = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            using var limiteDeTempo = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // At least one second, even if the configured timeout is zero or negative.
-            contencion.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, _opcoes.SondagemTimeoutSegundos)));
+            limiteDeTempo.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, _opcoes.SondagemTimeoutSegundos)));
             try
             {
                 // Starting from NSU 0 reads from the first document and never moves the collection
                 // cursor.
                 var resposta = await _adn
-                    .ObterDFeAsync(thumbprint, DoComeco, cnpj, contencion.Token)
+                    .ObterDFeAsync(thumbprint, DoComeco, cnpj, limiteDeTempo.Token)
                     .ConfigureAwait(false);
 
                 var resultado = resposta.Status switch

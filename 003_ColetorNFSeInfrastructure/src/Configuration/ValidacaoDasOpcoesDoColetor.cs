@@ -5,7 +5,7 @@ namespace ColetorNFSe.Infrastructure.Configuration;
 
 /// <summary>
 /// Valida, no arranque, a configuração do Coletor. Roda ANTES de qualquer HTTP: se a
-/// <c>ApiBaseUrl</c> estiver errada, o arranque falha com mensagem clara em vez de o erro só
+/// <c>Servidor:BaseUrl</c> estiver errada, o arranque falha com mensagem clara em vez de o erro só
 /// surgir no meio da primeira carga / do login.
 ///
 /// Vive na Infrastructure porque carrega o <b>contrato do backend</b> (contrato §5) — o prefixo
@@ -18,7 +18,7 @@ public sealed class ValidacaoDasOpcoesDoColetor : IValidateOptions<ColetorOption
     /// These keys are used only in the failure messages, so renaming a configuration section also
     /// means updating them here.
     /// </summary>
-    private const string Chave = "Coletor:Servidor:BaseUrl";
+    private const string ChaveDaBaseUrl = "Coletor:Servidor:BaseUrl";
     private const string ChaveDoCanal = "Coletor:Atualizacao:Canal";
 
     /// <summary>Canais de atualização aceitos pelo contrato (§5).</summary>
@@ -44,7 +44,7 @@ public sealed class ValidacaoDasOpcoesDoColetor : IValidateOptions<ColetorOption
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
         {
             return ValidateOptionsResult.Fail(
-                $"{Chave} precisa ser uma URL absoluta terminando no prefixo de versão " +
+                $"{ChaveDaBaseUrl} precisa ser uma URL absoluta terminando no prefixo de versão " +
                 $"(ex.: https://api.coletor.example/v1). Valor atual: '{url}'.");
         }
 
@@ -54,7 +54,7 @@ public sealed class ValidacaoDasOpcoesDoColetor : IValidateOptions<ColetorOption
         if (uri.Scheme != Uri.UriSchemeHttps && !uri.IsLoopback)
         {
             return ValidateOptionsResult.Fail(
-                $"{Chave} tem de usar HTTPS para host remoto — o token da sessão viaja neste canal. " +
+                $"{ChaveDaBaseUrl} tem de usar HTTPS para host remoto — o token da sessão viaja neste canal. " +
                 $"HTTP só é aceito em loopback (ambiente de integração). Valor atual: '{url}'.");
         }
 
@@ -63,7 +63,7 @@ public sealed class ValidacaoDasOpcoesDoColetor : IValidateOptions<ColetorOption
         if (uri.AbsolutePath is "" or "/")
         {
             return ValidateOptionsResult.Fail(
-                $"{Chave} precisa incluir o prefixo de versão da API (ex.: .../v1) — sem ele o " +
+                $"{ChaveDaBaseUrl} precisa incluir o prefixo de versão da API (ex.: .../v1) — sem ele o " +
                 $"servidor responde 401 em todas as chamadas, e não 404. Valor atual: '{url}'.");
         }
 

@@ -152,18 +152,18 @@ public sealed class SqliteTelemetriaRepository : ITelemetriaRepository
             {
                 // The text key is reused to look up both histograms, so it must match the format
                 // written by Chave exactly.
-                var id = leitor.GetString(0);
+                var chaveDoDia = leitor.GetString(0);
                 dias.Add(new TelemetriaDoDia(
-                    Data: DateOnly.ParseExact(id, FormatoDaData),
+                    Data: DateOnly.ParseExact(chaveDoDia, FormatoDaData),
                     Versao: leitor.GetInt64(3),
                     VersaoEnviada: leitor.GetInt64(4),
                     Quarentena: leitor.GetInt64(5) != 0,
                     NotasColetadas: leitor.GetInt32(1),
                     CertsExpirando: leitor.GetInt32(2),
-                    ErrosPorChave: erros.TryGetValue(id, out Dictionary<string, long>? eMap)
+                    ErrosPorChave: erros.TryGetValue(chaveDoDia, out Dictionary<string, long>? eMap)
                         ? eMap.ToDictionary(p => p.Key, p => (int)p.Value)
                         : new Dictionary<string, int>(StringComparer.Ordinal),
-                    LatenciaPorBucket: latencias.TryGetValue(id, out Dictionary<int, long>? lMap)
+                    LatenciaPorBucket: latencias.TryGetValue(chaveDoDia, out Dictionary<int, long>? lMap)
                         ? lMap.ToDictionary(p => p.Key, p => p.Value)
                         : []));
             }
