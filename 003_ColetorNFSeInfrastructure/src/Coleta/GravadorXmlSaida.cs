@@ -75,7 +75,7 @@ public sealed class GravadorXmlSaida
         {
             // A blank or whitespace setting, or a failure reading it, falls back to the default
             // folder.
-            var configurada = await _config.ObterAsync("XmlOutputDirectory", ct).ConfigureAwait(false);
+            var configurada = await _config.ObterAsync(ChavesConfiguracao.PastaSaida, ct).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(configurada))
             {
                 return configurada.Trim();

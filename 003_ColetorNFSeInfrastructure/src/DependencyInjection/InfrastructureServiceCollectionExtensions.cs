@@ -41,7 +41,7 @@ public static class InfrastructureServiceCollectionExtensions
         // of the options.
         services
             .AddOptions<ColetorOptions>()
-            .Bind(configuration.GetSection("Coletor"))
+            .Bind(configuration.GetSection(ColetorOptions.SectionName))
             .ValidateOnStart();
         // TryAddEnumerable adds this validator once without replacing others registered for the
         // same options.
@@ -110,11 +110,11 @@ public static class InfrastructureServiceCollectionExtensions
 
         services.TryAddSingleton<IVersaoDoApp, VersaoDoAssembly>();
         services.TryAddSingleton<IClienteDeManifesto, HttpClienteDeManifesto>();
-        // The manifest verifier receives two public keys, the inline one and a transition key, so
+        // The manifest verifier receives two public keys, the current one and a transition key, so
         // manifests signed with either can be accepted during a key change.
         services.TryAddSingleton<IVerificadorDeAssinaturaDoManifesto>(sp =>
             new VerificadorEcdsaDoManifesto(
-                "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEDaKt4d0L2YhzfuUMzWsDnixAiCqr\r\n3uaoGiMcKaX6fgMG/HHogKIjdNwk9DnbC8AwVtGYp0FiTLHKDG2osxOLpg==\r\n-----END PUBLIC KEY-----",
+                ChavePublicaDeAtualizacao.Pem,
                 ChavePublicaDeAtualizacao.PemSucessora,
                 sp.GetRequiredService<ILocalLogger>()));
         services.TryAddSingleton<IVerificadorAuthenticode, VerificadorAuthenticodeWindows>();

@@ -110,7 +110,7 @@ public sealed class HttpCatalogoSyncClient : ICatalogoSyncClient
             var plano = resposta?.Plano;
             return plano is null ? null : new PlanoDaConta(plano.Nome, plano.LimiteDeClientes, plano.ClientesEmUso);
         }
-        catch (ServidorRecusouException ex) when (ex.Codigo == "NAO_ENCONTRADO")
+        catch (ServidorRecusouException ex) when (ex.Codigo == CodigoErroServidor.NaoEncontrado)
         {
             // Já não existia lá: a remoção acaba sendo a mesma do pedido.
             _logger.Info($"Cliente {servidorId} já não estava no catálogo do servidor; seguindo.");

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using ColetorNFSe.Core.Atualizacao;
 using ColetorNFSe.Core.Abstractions;
 using ColetorNFSe.Core.Certificados;
@@ -18,7 +19,6 @@ namespace ColetorNFSe.Infrastructure.Ui;
 /// </summary>
 public sealed class UiGateway : IUiGateway
 {
-    private const string ChavePastaSaida = "XmlOutputDirectory";
     /// <summary>
     /// One shared instance is enough because records are immutable. It is returned whenever a
     /// client has no collection-state row.
@@ -159,7 +159,7 @@ public sealed class UiGateway : IUiGateway
         // For a known client the stored legal name is kept. Only a new client takes the holder
         // name from the certificate.
         var razaoSocial = existente?.RazaoSocial
-                          ?? Certificados.IcpBrasil.NomeDoTitular(cert);
+                          ?? IcpBrasil.NomeDoTitular(cert);
         // A blank nickname from the screen keeps the stored one. It does not clear it.
         var apelidoFinal = apelido ?? existente?.Apelido;
 
@@ -457,10 +457,10 @@ public sealed class UiGateway : IUiGateway
         // The existing client is looked up by the typed CNPJ, so the same probe and catalogue
         // rules apply as for an installed certificate.
         var existenteDoPfx = await _clientes.ObterPorCnpjAsync(comando.Cnpj, ct).ConfigureAwait(false);
-        var snapshotValidacao = await ValidarAntesDeCadastrarAsync(
+        var validacao = await ValidarAntesDeCadastrarAsync(
             existenteDoPfx, info.Thumbprint, comando.Cnpj,
             comando.Apelido ?? comando.RazaoSocial ?? comando.Cnpj, ct).ConfigureAwait(false);
-        if (snapshotValidacao.Recusa is { } recusa)
+        if (validacao.Recusa is { } recusa)
         {
             return new ImportarCertificadoResultado(
                 false, recusa.Mensagem, Cliente: null,
@@ -470,7 +470,7 @@ public sealed class UiGateway : IUiGateway
         // Unlike the installed flow, the command's legal name and nickname overwrite the stored
         // ones, even when they are null.
         var clienteId = await _clientes.InserirOuAtualizarAsync(
-            comando.Cnpj, comando.RazaoSocial, comando.Apelido, snapshotValidacao.ServidorId, ct).ConfigureAwait(false);
+            comando.Cnpj, comando.RazaoSocial, comando.Apelido, validacao.ServidorId, ct).ConfigureAwait(false);
         await _certificados.InserirOuAtualizarAsync(info, clienteId, ct).ConfigureAwait(false);
         await _eventos.RegistrarAsync("CertificadoImportado", comando.Cnpj, "Certificado importado com sucesso.", ct: ct).ConfigureAwait(false);
 
@@ -648,7 +648,7 @@ public sealed class UiGateway : IUiGateway
                 faltante);
         }
 
-        // Devolve a sondagem imediata sem tocar no cursor nem no hasMore: a partir
+        // Devolve a sondagem imediata sem tocar no cursor: a partir
         // daqui o ciclo normal segue do ponto exato em que estava.
         await ReagendarAsync(estado, estado.Estado, _clock.UtcNow, ct).ConfigureAwait(false);
         return new ComandoColetaResultado(true);
@@ -696,7 +696,7 @@ public sealed class UiGateway : IUiGateway
         }
 
         // The setting is saved only after the write probe has succeeded.
-        await _config.DefinirAsync(ChavePastaSaida, validada.Normalizada, ct).ConfigureAwait(false);
+        await _config.DefinirAsync(ChavesConfiguracao.PastaSaida, validada.Normalizada, ct).ConfigureAwait(false);
 
         // O caminho normalizado sai na resposta: é com ele que a tela grava e exibe.
         return new DefinirPastaSaidaResultado(true, validada.Normalizada, null);
@@ -732,7 +732,7 @@ public sealed class UiGateway : IUiGateway
 
     public async Task<string> ObterPastaSaidaAsync(CancellationToken ct = default)
     {
-        var salva = await _config.ObterAsync(ChavePastaSaida, ct).ConfigureAwait(false);
+        var salva = await _config.ObterAsync(ChavesConfiguracao.PastaSaida, ct).ConfigureAwait(false);
 
         // Vazio e padrão apontam para o mesmo: a pasta do aplicativo.
         return string.IsNullOrWhiteSpace(salva) ? _paths.XmlOutputDirectory : salva.Trim();
@@ -845,7 +845,7 @@ public sealed class UiGateway : IUiGateway
 
         // Create mode opens the file as new, so an existing destination raises IOException and
         // ends up in the caller's save-failed message.
-        using var zip = System.IO.Compression.ZipFile.Open(destino, System.IO.Compression.ZipArchiveMode.Create);
+        using var zip = ZipFile.Open(destino, ZipArchiveMode.Create);
         foreach (var caminho in caminhos)
         {
             // O arquivo pode ter sumido entre a consulta do caminho e a gravação
@@ -855,8 +855,7 @@ public sealed class UiGateway : IUiGateway
             {
                 // Entries take only the file name, so folder paths from the database never appear
                 // inside the zip.
-                System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(
-                    zip, caminho, Path.GetFileName(caminho), System.IO.Compression.CompressionLevel.Optimal);
+                zip.CreateEntryFromFile(caminho, Path.GetFileName(caminho), CompressionLevel.Optimal);
             }
             catch (IOException e) when (e is FileNotFoundException or DirectoryNotFoundException)
             {

@@ -86,7 +86,7 @@ public sealed class SqliteClienteRepository : IClienteRepository
                 estado.Parameters.AddWithValue("$clienteId", clienteId);
                 // New clients start in the Drenando state with ult_nsu 0 and no errors. Existing
                 // clients keep whatever state the collector left.
-                estado.Parameters.AddWithValue("$estado", "Drenando");
+                estado.Parameters.AddWithValue("$estado", nameof(EstadoColeta.Drenando));
                 estado.Parameters.AddWithValue("$usuario", usuario);
                 estado.Parameters.AddWithValue("$agora", agora);
                 await estado.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
@@ -216,7 +216,7 @@ public sealed class SqliteClienteRepository : IClienteRepository
                     ON CONFLICT(cliente_id) DO NOTHING;
                     """;
                 estado.Parameters.AddWithValue("$clienteId", clienteId);
-                estado.Parameters.AddWithValue("$estado", "Drenando");
+                estado.Parameters.AddWithValue("$estado", nameof(EstadoColeta.Drenando));
                 estado.Parameters.AddWithValue("$usuario", usuario);
                 estado.Parameters.AddWithValue("$agora", agora);
                 await estado.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
