@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using ColetorNFSe.Core.Abstractions;
 using ColetorNFSe.Core.Adn;
 using ColetorNFSe.Core.Certificados;
@@ -12,7 +13,7 @@ namespace ColetorNFSe.Infrastructure.Adn;
 /// Cada cliente tem seu próprio <c>SocketsHttpHandler</c> com <c>SslClientAuthenticationOptions</c>
 /// carregando o certificado.
 /// </summary>
-public sealed partial class MtlsHandlerCache : IDisposable
+public sealed class MtlsHandlerCache : IDisposable
 {
     private readonly ICertificateStoreReader _store;
     private readonly ILocalLogger _logger;
@@ -88,7 +89,7 @@ public sealed partial class MtlsHandlerCache : IDisposable
         }
     }
 
-    private HttpClient CriarCliente(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+    private HttpClient CriarCliente(X509Certificate2 cert)
     {
         var handler = new SocketsHttpHandler
         {
@@ -148,9 +149,9 @@ public sealed partial class MtlsHandlerCache : IDisposable
 
     private sealed class Entrada : IDisposable
     {
-        private readonly System.Security.Cryptography.X509Certificates.X509Certificate2 _cert;
+        private readonly X509Certificate2 _cert;
 
-        public Entrada(System.Security.Cryptography.X509Certificates.X509Certificate2 cert, HttpClient cliente)
+        public Entrada(X509Certificate2 cert, HttpClient cliente)
         {
             _cert = cert;
             Cliente = cliente;

@@ -1,5 +1,7 @@
 using System.Security.Cryptography.X509Certificates;
+using System.Formats.Asn1;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace ColetorNFSe.Infrastructure.Certificados;
 
@@ -112,8 +114,8 @@ public static partial class IcpBrasil
         try
         {
             // Cada PolicyInformation começa com um OID; basta um dentro do arco da ICP-Brasil.
-            var leitor = new System.Formats.Asn1.AsnReader(
-                extensao.RawData, System.Formats.Asn1.AsnEncodingRules.DER).ReadSequence();
+            var leitor = new AsnReader(
+                extensao.RawData, AsnEncodingRules.DER).ReadSequence();
             while (leitor.HasData)
             {
                 var oid = leitor.ReadSequence().ReadObjectIdentifier();
@@ -122,7 +124,7 @@ public static partial class IcpBrasil
                     return true;
             }
         }
-        catch (System.Formats.Asn1.AsnContentException)
+        catch (AsnContentException)
         {
             // Extensão malformada: não classificamos como ICP-Brasil por política.
         }
@@ -139,19 +141,19 @@ public static partial class IcpBrasil
 
         try
         {
-            var leitor = new System.Formats.Asn1.AsnReader(
-                extensao.RawData, System.Formats.Asn1.AsnEncodingRules.DER).ReadSequence();
+            var leitor = new AsnReader(
+                extensao.RawData, AsnEncodingRules.DER).ReadSequence();
             // Both tags are [0] constructed. The first is the GeneralName choice and the second is
             // the explicit wrapper of the value.
-            var otherNameTag = new System.Formats.Asn1.Asn1Tag(
-                System.Formats.Asn1.TagClass.ContextSpecific, 0, isConstructed: true);
-            var explicitTag0 = new System.Formats.Asn1.Asn1Tag(
-                System.Formats.Asn1.TagClass.ContextSpecific, 0, isConstructed: true);
+            var otherNameTag = new Asn1Tag(
+                TagClass.ContextSpecific, 0, isConstructed: true);
+            var explicitTag0 = new Asn1Tag(
+                TagClass.ContextSpecific, 0, isConstructed: true);
 
             while (leitor.HasData)
             {
                 var tag = leitor.PeekTag();
-                if (tag.TagClass == System.Formats.Asn1.TagClass.ContextSpecific
+                if (tag.TagClass == TagClass.ContextSpecific
                     && tag.TagValue == 0 && tag.IsConstructed)
                 {
                     // [0] OtherName ::= SEQUENCE { type-id OID, value [0] EXPLICIT ANY }
@@ -170,7 +172,7 @@ public static partial class IcpBrasil
                 }
             }
         }
-        catch (System.Formats.Asn1.AsnContentException)
+        catch (AsnContentException)
         {
             // SAN malformado: sem otherName utilizável.
         }
@@ -189,6 +191,6 @@ public static partial class IcpBrasil
         return sb.ToString();
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"(?<!\d)\d{14}(?!\d)")]
-    private static partial System.Text.RegularExpressions.Regex CnpjNoSubject();
+    [GeneratedRegex(@"(?<!\d)\d{14}(?!\d)")]
+    private static partial Regex CnpjNoSubject();
 }

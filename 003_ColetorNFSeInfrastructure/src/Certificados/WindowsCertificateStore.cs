@@ -7,7 +7,7 @@ namespace ColetorNFSe.Infrastructure.Certificados;
 /// <summary>
 /// Lê e mantém os certificados do repositório "Pessoal" do usuário atual no Windows.
 /// </summary>
-public sealed partial class WindowsCertificateStore : ICertificateStoreReader
+public sealed class WindowsCertificateStore : ICertificateStoreReader
 {
     private readonly ILocalLogger _logger;
 

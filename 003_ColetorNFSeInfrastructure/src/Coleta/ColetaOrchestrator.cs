@@ -401,7 +401,7 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
             }
             else
             {
-                // Evento (cancelamento/substituição): vai para nfse_eventos, não para notas.
+                // Evento (cancelamento/substituição): vai para eventos, não para notas.
                 eventos.Add(await _eventoWriter.PrepararAsync(cnpj, doc, xmlBytes, ct).ConfigureAwait(false));
             }
         }
@@ -458,17 +458,15 @@ public sealed class ColetaOrchestrator : IColetaOrchestrator
         }
 
         var agora = _clock.UtcNow;
-        // Thumbprints absent from the store, or whose health is neither Ok nor VenceEmBreve, are
+        // Thumbprints absent from the store, or whose health is neither Valido nor Expirando, are
         // dropped. Among the rest, the latest NotAfter wins, and null means no usable certificate.
-        var escolhido = certificados
+        return certificados
             .Select(c => noStore.GetValueOrDefault(c.Thumbprint))
             .Where(info => info is not null && _health.Evaluate(info, agora) is CertStatus.Valido
                                                                            or CertStatus.Expirando)
             .OrderByDescending(info => info!.NotAfter)
             .Select(info => info!.Thumbprint)
             .FirstOrDefault();
-
-        return escolhido;
     }
 
     private async Task RegistrarAsync(

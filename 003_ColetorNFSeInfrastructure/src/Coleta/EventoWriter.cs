@@ -18,7 +18,7 @@ namespace ColetorNFSe.Infrastructure.Coleta;
 /// Um NSU de <c>tipoDocumento=EVENTOS</c> é <b>um único</b> evento (por isso cada
 /// item vira um arquivo próprio).
 /// </summary>
-public sealed partial class EventoWriter : IEventoWriter
+public sealed class EventoWriter : IEventoWriter
 {
     private const string SubPastaEventos = "eventos";
 

@@ -20,7 +20,7 @@ namespace ColetorNFSe.Infrastructure.Coleta;
 /// Eventos <b>não</b> são notas: vão para <c>{cnpj}/eventos/</c> pelo
 /// <c>EventoWriter</c>.
 /// </summary>
-public sealed partial class NotaWriter : INotaWriter
+public sealed class NotaWriter : INotaWriter
 {
     /// <summary>Elemento da chave de acesso da NFS-e (atributo <c>Id</c> do <c>infNFSe</c>).</summary>
     private const string ElementoNota = "infNFSe";
@@ -141,9 +141,9 @@ public sealed partial class NotaWriter : INotaWriter
                 $"NFS-e sem competência (dCompet) válida (NSU {nsu}).");
         }
 
-        var comp = dCompet[..7]; // AAAA-MM-DD
+        var comp = dCompet[..7]; // AAAA-MM
 
-        if (!ColetorNFSe.Core.Coleta.LayoutPastaSaida.EhCompetenciaValida(comp))
+        if (!EhCompetenciaValida(comp))
         {
             throw new InvalidOperationException(
                 $"Competência fora do formato AAAA-MM (NSU {nsu}).");

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using ColetorNFSe.Core.Abstractions;
 using ColetorNFSe.Core.Persistencia;
 using Microsoft.Data.Sqlite;
@@ -62,7 +63,7 @@ public sealed class SqliteEventoRepository : IEventoRepository
     /// Every column except the first is read with a non-null getter, so a NULL in any of them
     /// throws while mapping instead of yielding a null field.
     /// </summary>
-    private static Evento MapearEvento(System.Data.Common.DbDataReader leitor) => new(
+    private static Evento MapearEvento(DbDataReader leitor) => new(
         Id: leitor.GetInt64(0),
         ClienteId: leitor.GetInt32(1),
         ChaveNfseReferenciada: leitor.GetString(2),
