@@ -2,7 +2,7 @@ namespace ColetorNFSe.Core.Persistencia;
 
 using static ColetorNFSe.Core.Coleta.LayoutPastaSaida;
 
-public static partial class PapelNotas
+public static class PapelNotas
 {
     /// <summary>
     /// Deriva o papel do cliente numa nota, comparando o CNPJ do cliente com os do emitente e do tomador.
