@@ -1,9 +1,9 @@
-using System.Text.Json.Serialization;
+using System.Text.Json;
 
 namespace ColetorNFSe.App.Ui;
 
 /// <summary>Envelope padrão das mensagens trocadas entre o host e o JS do painel.</summary>
-public sealed record MensagemBridge(string Tipo, string? Correlacao, System.Text.Json.JsonElement Carga);
+public sealed record MensagemBridge(string Tipo, string? Correlacao, JsonElement Carga);
 
 // ---- Cargas (frontend → host) ----
 
