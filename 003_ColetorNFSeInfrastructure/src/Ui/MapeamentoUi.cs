@@ -1,10 +1,7 @@
 using ColetorNFSe.Core.Abstractions;
 using ColetorNFSe.Core.Certificados;
-using ColetorNFSe.Core.Configuration;
 using ColetorNFSe.Core.Persistencia;
 using ColetorNFSe.Core.Ui;
-using ColetorNFSe.Infrastructure.Certificados;
-using Microsoft.Extensions.Options;
 
 namespace ColetorNFSe.Infrastructure.Ui;
 
@@ -13,9 +10,6 @@ namespace ColetorNFSe.Infrastructure.Ui;
 /// </summary>
 internal static class MapeamentoUi
 {
-    /// <summary>Avalia com a janela de alerta padrão das opções.</summary>
-    private static readonly CertificateHealthService AvaliadorPadrao = new(Options.Create(new ColetorOptions()));
-
     public static EstadoColetaDto Estado(ColetaEstado estado) => new(
         estado.Estado.ToString(),
         estado.UltNsu,
@@ -25,8 +19,8 @@ internal static class MapeamentoUi
         estado.TentativasErro);
 
     /// <summary>Certificado recém-lido do store: o status é avaliado agora.</summary>
-    public static SaudeCertificadoDto Saude(CertInfo info, IClock clock) =>
-        Saude(info.Thumbprint, AvaliadorPadrao.Evaluate(info, clock.UtcNow), info.NotAfter, clock);
+    public static SaudeCertificadoDto Saude(CertInfo info, ICertificateHealthService avaliador, IClock clock) =>
+        Saude(info.Thumbprint, avaliador.Evaluate(info, clock.UtcNow), info.NotAfter, clock);
 
     /// <summary>Certificado cadastrado: vale o status da última revisão.</summary>
     public static SaudeCertificadoDto Saude(Certificado certificado, IClock clock) =>

@@ -38,6 +38,7 @@ public sealed class UiGateway : IUiGateway
     private readonly ICertificadoDescobertaService _descoberta;
     private readonly ICertificateStoreReader _store;
     private readonly CertificadoValidator _validator;
+    private readonly ICertificateHealthService _saude;
     private readonly ILicenseService _licenca;
     private readonly ICatalogoSyncClient _catalogo;
     private readonly ISondadorDeNfse _sondador;
@@ -61,6 +62,7 @@ public sealed class UiGateway : IUiGateway
         ICertificadoDescobertaService descoberta,
         ICertificateStoreReader store,
         CertificadoValidator validator,
+        ICertificateHealthService saude,
         ILicenseService licenca,
         ICatalogoSyncClient catalogo,
         ISondadorDeNfse sondador,
@@ -91,6 +93,7 @@ public sealed class UiGateway : IUiGateway
         _descoberta = descoberta;
         _store = store;
         _validator = validator;
+        _saude = saude;
     }
 
     // ------------------------------------------------------------------
@@ -191,7 +194,7 @@ public sealed class UiGateway : IUiGateway
             clienteId, cnpj, apelidoFinal, razaoSocial,
             estado is null ? EstadoInicial() : MapeamentoUi.Estado(estado),
             NotasNaCompetencia: 0,
-            Certificado: MapeamentoUi.Saude(info, _clock));
+            Certificado: MapeamentoUi.Saude(info, _saude, _clock));
 
         return new RegistrarCertificadoInstaladoResultado(
             true, null, item, Motivo: "Nenhum", PlanoCheio: null);
@@ -482,7 +485,7 @@ public sealed class UiGateway : IUiGateway
             comando.RazaoSocial,
             estado is null ? EstadoInicial() : MapeamentoUi.Estado(estado),
             0,
-            MapeamentoUi.Saude(info, _clock));
+            MapeamentoUi.Saude(info, _saude, _clock));
 
         return new ImportarCertificadoResultado(
             true,
